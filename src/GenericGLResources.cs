@@ -1,0 +1,217 @@
+using System;
+using System.Runtime.ExceptionServices;
+
+namespace OpenGLCanvasBase
+{
+    internal unsafe partial class BufferCallbackHandle: IDisposable
+    {
+        /// <summary>
+        /// Pointer to a native functor that Callback forwards to.
+        /// </summary>
+        BufferCallbackFunctor* m_func;
+
+        ~BufferCallbackHandle()
+        {
+            Dispose(false);
+        }
+
+        public void Callback()
+        { Module1.InvokeBufferCallback(m_func); }
+
+        /// <summary>
+        /// The returned delegate holds this instance, so the handle cannot be finalized while the
+        /// delegate is reachable.
+        /// </summary>
+        public static implicit operator Action(BufferCallbackHandle instance)
+        {
+            return instance.Callback;
+        }
+
+        [HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose(bool isDisposing)
+        {
+            // Release runs only on the finalizer path. Dispose() suppresses finalization and does
+            // not reach it.
+            if (isDisposing == false)
+                Release();
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+
+    internal unsafe partial class ElementCallbackHandle: IDisposable
+    {
+        ElementCallbackFunctor* m_func;
+
+        ~ElementCallbackHandle()
+        {
+            Dispose(false);
+        }
+
+        public void Callback()
+        { Module1.InvokeElementCallback(m_func); }
+
+        public static implicit operator Action(ElementCallbackHandle instance)
+        {
+            return instance.Callback;
+        }
+
+        [HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose(bool isDisposing)
+        {
+            if (isDisposing == false)
+                Release();
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+
+    internal unsafe partial class StateCallbackHandle: IDisposable
+    {
+        StateCallbackFunctor* m_func;
+
+        ~StateCallbackHandle()
+        {
+            Dispose(false);
+        }
+
+        public void Callback()
+        { Module1.InvokeStateCallback(m_func); }
+
+        public static implicit operator Action(StateCallbackHandle instance)
+        {
+            return instance.Callback;
+        }
+
+        [HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose(bool isDisposing)
+        {
+            if (isDisposing == false)
+                Release();
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+
+    internal unsafe partial class PointerCallbackHandle: IDisposable
+    {
+        PointerCallbackFunctor* m_func;
+
+        ~PointerCallbackHandle()
+        {
+            Dispose(false);
+        }
+
+        public void Callback()
+        { Module1.InvokePointerCallback(m_func); }
+
+        public static implicit operator Action(PointerCallbackHandle instance)
+        {
+            return instance.Callback;
+        }
+
+        [HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose(bool isDisposing)
+        {
+            if (isDisposing == false)
+                Release();
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+
+    internal unsafe partial class SyncCallbackHandle: IDisposable
+    {
+        SyncCallbackFunctor* m_func;
+
+        ~SyncCallbackHandle()
+        {
+            Dispose(false);
+        }
+
+        public void Callback()
+        { Module1.InvokeSyncCallback(m_func); }
+
+        public static implicit operator Action(SyncCallbackHandle instance)
+        {
+            return instance.Callback;
+        }
+
+        [HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose(bool isDisposing)
+        {
+            if (isDisposing == false)
+                Release();
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+
+    /// <summary>
+    /// Like the callback handles: wraps a native functor, invokes it through Callback, and frees it
+    /// only from the finalizer path.
+    /// </summary>
+    internal unsafe class NativeHandleReleaser: IDisposable
+    {
+        ReleaserFunctor* m_func;
+
+        ~NativeHandleReleaser()
+        {
+            Dispose(false);
+        }
+
+        void Release()
+        {
+            // A local copy, so the null check and both native calls use the same pointer.
+            var m_funcCopy = m_func;
+            if (m_funcCopy != null)
+            {
+                // The callback is torn down through its base type before its memory is freed.
+                // Freeing first would leave the destroy call reading freed memory.
+                Module1.DestroyNativeCallback((NativeCallbackBase*)m_funcCopy);
+                Module1.delete(m_funcCopy);
+            }
+        }
+
+        public void Callback()
+        { Module1.InvokeReleaser(m_func); }
+
+        public static implicit operator Action(NativeHandleReleaser instance)
+        {
+            return instance.Callback;
+        }
+
+        [HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose(bool isDisposing)
+        {
+            if (isDisposing == false)
+                Release();
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}

@@ -1,0 +1,78 @@
+using System;
+using System.Runtime.InteropServices;
+
+using OpenGL;
+
+namespace OpenGLCanvasBase
+{
+    public abstract partial class ManagedArrayBufferBase : IDisposable
+    {
+        /// <summary>
+        /// Static, so it is shared by every buffer type and instance.
+        /// </summary>
+        protected static bool m_clientStatesActive = false;
+
+        //---- F e l d e r -------------------
+        protected int m_allocatedElements;
+        private UInt32 m_usage;
+        private UInt32 m_bufferObject;
+
+        protected abstract UInt32 BoundArrayBuffer { get; set; }
+        protected abstract UInt32 Target { get; }
+        protected abstract Int64 ElementSize { get; }
+        protected abstract int DefaultCount { get; }
+        //-----------------
+        public bool Empty
+        {
+            get
+            {
+                return m_allocatedElements == 0;
+            }
+        }
+
+        //-----------------
+        public void Render(GLPrimitiveType GLPrimitiveType, int start, int count)
+        {
+            Render((UInt32)GLPrimitiveType, start, count);
+        }
+
+        public void Render(GLPrimitiveType GLPrimitiveType)
+        {
+            // Drawing the whole buffer uses DefaultCount elements starting at index 0.
+            Render((UInt32)GLPrimitiveType, 0, DefaultCount);
+        }
+
+        protected abstract void Render(UInt32 mode, int start, int count);
+
+        //--------------------------------------
+        protected bool Bound
+        {
+            get
+            {
+                // True only when the buffer that the subclass reports as bound is this buffer's
+                // object.
+                return BoundArrayBuffer == m_bufferObject;
+            }
+        }
+
+        //---- I m p l e m e n t a t i o n  o f  I D i s p o s a b l e -------
+        [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool Disposing)
+        {
+            if (!Disposing) // finalizer
+            {
+                DestroyUnmanaged();
+                return;
+            }
+
+            DestroyUnmanaged();
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+
+            GC.SuppressFinalize(this);
+        }       
+    }
+}

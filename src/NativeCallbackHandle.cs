@@ -1,0 +1,105 @@
+using System;
+using System.Runtime.ExceptionServices;
+
+namespace OpenGLCanvasBase
+{
+	/// <summary>
+	/// Exposes a native callback as a managed delegate.
+	/// </summary>
+	internal class NativeCallbackHandle
+		: IDisposable
+	{
+		private unsafe NativeCallbackStub* m_func;
+
+		////////////////////////////////////////////////////////////////////////////
+
+		private unsafe void NativeCleanUp()
+		{
+			NativeMethods.Delete((void*)m_func);
+		}
+
+		////////////////////////////////////////////////////////////////////////////
+
+		public unsafe void Callback()
+		{
+			// The stub's first 8 bytes are read as a long and passed on as the callback value.
+			NativeMethods.InvokeCallback(*(long*)m_func);
+		}
+
+		/// <summary>
+		/// Each conversion makes a new delegate that refers to this handle, so the handle must
+		/// outlive every Action made from it.
+		/// </summary>
+		public static implicit operator Action(NativeCallbackHandle handle)
+		{
+			return new Action(handle.Callback);
+		}
+
+		////////////////////////////////////////////////////////////////////////////
+
+		~NativeCallbackHandle()
+		{
+			Dispose(false);
+		}
+
+		[HandleProcessCorruptedStateExceptions]
+		protected virtual void Dispose(bool disposing)
+		{
+			// Native memory is freed only on the finalizer path; an explicit Dispose suppresses
+			// finalization, so the stub is then never deleted.
+			if (!disposing)
+				NativeCleanUp();
+		}
+
+		public void Dispose()
+		{
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+	}
+
+	////////////////////////////////////////////////////////////////////////////
+
+	/// <summary>
+	/// Exposes a native action as a managed delegate.
+	/// </summary>
+	internal partial class NativeActionHandle
+		: IDisposable
+	{
+		private unsafe NativeActionStub* m_func;
+
+		////////////////////////////////////////////////////////////////////////////
+
+		public unsafe void Callback()
+		{
+			NativeMethods.InvokeAction(m_func);
+		}
+
+		public static implicit operator Action(NativeActionHandle handle)
+		{
+			return new Action(handle.Callback);
+		}
+
+		////////////////////////////////////////////////////////////////////////////
+
+		~NativeActionHandle()
+		{
+			Dispose(false);
+		}
+
+		[HandleProcessCorruptedStateExceptions]
+		protected virtual void Dispose(bool disposing)
+		{
+			// As with NativeCallbackHandle, cleanup runs only when finalizing and not from
+			// Dispose().
+			if (!disposing)
+				NativeCleanUp();
+		}
+
+		public void Dispose()
+		{
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+	}
+}
