@@ -270,10 +270,13 @@ namespace OpenGLCanvasBase
 			// RecreateWindow stays valid for every frame.
 			cp.ClassStyle = CS_DBLCLKS | CS_OWNDC | CS_HREDRAW | CS_VREDRAW;
 			// WS_DISABLED sends input to the parent control, which is why key handling lives in
-			// the canvas and not here.
-			cp.Style = WS_CHILD | WS_DISABLED | WS_CLIPSIBLINGS | WS_CLIPCHILDREN | WS_VISIBLE;
+			// the canvas and not here. The window is created hidden and shown right after without
+			// activation, since Mono fails on WS_VISIBLE and on a null caption.
+			cp.Style = WS_CHILD | WS_DISABLED | WS_CLIPSIBLINGS | WS_CLIPCHILDREN;
+			cp.Caption = "";
 						
 			this.CreateHandle(cp);
+			NativeMethods.ShowWindow((WindowHandle*)Handle.ToPointer(), SW_SHOWNA);
 			DeviceContextHandle* hdc = NativeMethods.GetDC((WindowHandle*)Handle.ToPointer());
 
 			if(hdc == null)

@@ -21,6 +21,59 @@ namespace OpenGLCanvasBase
         protected abstract UInt32 Target { get; }
         protected abstract Int64 ElementSize { get; }
         protected abstract int DefaultCount { get; }
+
+        const UInt32 GL_STATIC_DRAW = 0x88E4;
+        const UInt32 GL_DYNAMIC_DRAW = 0x88E8;
+
+        //-----------------
+        /// <summary>
+        /// Makes the buffer object on the calling thread, whose context must be current.
+        /// </summary>
+        protected unsafe ManagedArrayBufferBase(bool isStatic)
+        {
+            m_usage = isStatic ? GL_STATIC_DRAW : GL_DYNAMIC_DRAW;
+            UInt32 bufferObject;
+            GLExtensions.glGenBuffers(1, &bufferObject);
+            m_bufferObject = bufferObject;
+        }
+
+        /// <summary>
+        /// Storage for that many elements; its contents are undefined.
+        /// </summary>
+        public virtual unsafe void Reallocate(int numElements)
+        {
+            bool wasBound = Bound;
+            if (!wasBound)
+                Bind();
+            GLExtensions.glBufferData(Target, new IntPtr(numElements * ElementSize), null, m_usage);
+            m_allocatedElements = numElements;
+            if (!wasBound)
+                Unbind();
+        }
+
+        protected void Bind()
+        {
+            GLExtensions.glBindBuffer(Target, m_bufferObject);
+            BoundArrayBuffer = m_bufferObject;
+        }
+
+        protected void Unbind()
+        {
+            GLExtensions.glBindBuffer(Target, 0);
+            BoundArrayBuffer = 0;
+        }
+
+        private unsafe void DestroyUnmanaged()
+        {
+            UInt32 bufferObject = m_bufferObject;
+            if (bufferObject == 0)
+                return;
+            if (Bound)
+                BoundArrayBuffer = 0;
+            m_bufferObject = 0;
+            m_allocatedElements = 0;
+            ManagedRenderingContext.RunOnAnyContext(() => { UInt32 name = bufferObject; GLExtensions.glDeleteBuffers(1, &name); });
+        }
         //-----------------
         public bool Empty
         {

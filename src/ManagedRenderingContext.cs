@@ -42,7 +42,14 @@ namespace OpenGLCanvasBase
         /// </summary>
         private static Action m_action;
         private static readonly object m_actionLock = new object();
+        /// <summary>
+        /// What the last action threw, handed back to the caller of RunBlocking.
+        /// </summary>
+        private static ExceptionDispatchInfo m_actionException;
 
+        private const int WGL_CONTEXT_FLAGS_ARB = 0x2094;
+        private const int WGL_CONTEXT_DEBUG_BIT_ARB = 0x0001;
+        private const uint GL_DEBUG_OUTPUT_SYNCHRONOUS = 0x8242;
         private const uint GL_DEBUG_SEVERITY_NOTIFICATION = 0x826B;
         private const uint GL_DEBUG_CATEGORY_API_ERROR_AMD = 0x9149;
         private const uint GL_DEBUG_CATEGORY_WINDOW_SYSTEM_AMD = 0x914A;
@@ -74,8 +81,23 @@ namespace OpenGLCanvasBase
                     m_action = action;
                     m_semaphoreA.Release();
                     m_semaphoreB.Wait();
+                    ExceptionDispatchInfo exception = m_actionException;
+                    m_actionException = null;
+                    exception?.Throw();
                 } // m_actionLock gets released here
             }
+        }
+
+        /// <summary>
+        /// Runs a deletion of GL objects: at once when this thread has a current context, else on
+        /// the first active context, and not at all when no context is left.
+        /// </summary>
+        internal static unsafe void RunOnAnyContext(Action action)
+        {
+            if (OpenGL.wglGetCurrentContext() != null)
+                action();
+            else if (m_activeRCStorage.Count > 0)
+                m_activeRCStorage[0].RunBlocking(action);
         }
 
         //---- L o c a l e   D e f i n i t i o n e n  ( E v e n t s  e t c )
@@ -111,6 +133,73 @@ namespace OpenGLCanvasBase
         /// Shared by all contexts; its count decides when DestroyingLastActiveRC fires.
         /// </summary>
         static readonly List<ManagedRenderingContext> m_activeRCStorage = new List<ManagedRenderingContext>();
+
+        //---- K o n s t r u k t o r ------
+        public unsafe ManagedRenderingContext(IntPtr hdc, bool createDebugContext)
+        {
+            m_hdc = (DeviceContextHandle*)hdc.ToPointer();
+            m_isDebugContext = createDebugContext;
+            if (createDebugContext && GLExtensions.wglCreateContextAttribsARB != null)
+            {
+                int* attribs = stackalloc int[] { WGL_CONTEXT_FLAGS_ARB, WGL_CONTEXT_DEBUG_BIT_ARB, 0 };
+                m_hglrc = GLExtensions.wglCreateContextAttribsARB(m_hdc, null, attribs);
+            }
+            else
+                m_hglrc = OpenGL.wglCreateContext(m_hdc);
+            if (m_hglrc == null)
+                OpenGLCanvasException.Throw("Failed to create the rendering context!");
+
+            m_semaphoreA = new SemaphoreSlim(0);
+            m_semaphoreB = new SemaphoreSlim(0);
+            m_semaphoreC = new SemaphoreSlim(0);
+            m_renderingContextThread = new Thread(RenderingContextThread);
+            m_renderingContextThread.Name = "Rendering context " + Interlocked.Increment(ref m_idCounter);
+            m_renderingContextThread.IsBackground = true;
+            m_renderingContextThread.Start();
+
+            if (m_activeRCStorage.Count > 0)
+                ShareListSpace(GetFirstActiveRenderingContext().m_hglrc);
+            m_activeRCStorage.Add(this);
+        }
+
+        private unsafe void RenderingContextThread()
+        {
+            OpenGL.wglMakeCurrent(m_hdc, m_hglrc);
+            if (m_isDebugContext && GLExtensions.IsDebugOutputSupported())
+            {
+                Module1.glEnable(GL_DEBUG_OUTPUT_SYNCHRONOUS);
+                GLExtensions.glDebugMessageCallback(Marshal.GetFunctionPointerForDelegate((Delegate)m_hDebugOutputDelegate.Target), null);
+            }
+
+            while (true)
+            {
+                m_semaphoreA.Wait();
+                if (m_exitRequested)
+                    break;
+                if (m_shareContext != null)
+                {
+                    OpenGL.wglMakeCurrent(null, null);
+                    OpenGL.wglShareLists(m_shareContext, m_hglrc);
+                    OpenGL.wglMakeCurrent(m_hdc, m_hglrc);
+                    m_shareContext = null;
+                    m_semaphoreC.Release();
+                    continue;
+                }
+                try
+                {
+                    m_action();
+                }
+                catch (Exception e)
+                {
+                    m_actionException = ExceptionDispatchInfo.Capture(e);
+                }
+                m_action = null;
+                m_semaphoreB.Release();
+            }
+
+            OpenGL.wglMakeCurrent(null, null);
+            OpenGL.wglDeleteContext(m_hglrc);
+        }
 
         //---- D e s t r u k t o r --------
         private void DestroyUnmanaged()
@@ -155,7 +244,7 @@ namespace OpenGLCanvasBase
         }
 
         //---- D e l e g a t e s ---------
-        static readonly GCHandle m_hDebugOutputDelegate = GCHandle.Alloc(new OpenGL.DebugOutputDelegate(DebugOutputCallback));
+        static readonly unsafe GCHandle m_hDebugOutputDelegate = GCHandle.Alloc(new OpenGL.DebugOutputDelegate(DebugOutputCallback));
 
         //---- C a l l b a c k  F u n k t i o n e n ---------
         private static unsafe void DebugOutputCallback(uint source, uint type, uint id, uint severity,

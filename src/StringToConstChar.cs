@@ -36,6 +36,12 @@ namespace OpenGLCanvasBase
             return (char*)obj.ptr.ToPointer();
         }
 
+        public unsafe static implicit operator sbyte* (StringToConstChar obj)
+        {
+            // The ANSI bytes as GL's const GLchar* takes them.
+            return (sbyte*)obj.ptr.ToPointer();
+        }
+
         //---- P r i v a t e   M e t h o d s -----------------------------------
         private void DestroyUnmanaged()
         {
