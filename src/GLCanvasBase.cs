@@ -151,8 +151,9 @@ namespace OpenGLCanvasBase
 		{
 			base.OnSizeChanged(e);
 			// The child window is resized to match the control so rendering always covers the
-			// whole canvas.
-			m_nativeWindow.ResizeWindow(Width, Height);
+			// whole canvas. Mono reports a size while the constructor creates the handle, before
+			// the child window exists.
+			m_nativeWindow?.ResizeWindow(Width, Height);
 		}
 
 		protected override void OnKeyDown(KeyEventArgs e) {

@@ -31,6 +31,20 @@ namespace OpenGLCanvasBase
 		//////////////////////////////////////////////////////////////////////////
 
 		/// <summary>
+		/// Destroys the window through user32, as NativeWindow does on Windows, and releases the
+		/// handle: Mono's DestroyHandle assumes that every window belongs to a Control.
+		/// </summary>
+		public override unsafe void DestroyHandle()
+		{
+			if(Handle != IntPtr.Zero) {
+				NativeMethods.DestroyWindow((WindowHandle*)Handle.ToPointer());
+				ReleaseHandle();
+			}
+		}
+
+		//////////////////////////////////////////////////////////////////////////
+
+		/// <summary>
 		/// Basic pixel format: RGBA, double buffered, depth 24, stencil 8, swap by copy.
 		/// </summary>
 		private unsafe void InitPixelFormat()

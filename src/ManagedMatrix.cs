@@ -138,7 +138,7 @@ namespace OpenGLCanvasBase
         { LoadTranslation(xOffset, yOffset, 0.0f); }
 
         public void LoadScale(float xFactor, float yFactor)
-        { LoadScale(xFactor, yFactor, 0.0f); }
+        { LoadScale(xFactor, yFactor, 1.0f); }
 
         /// <summary>
         /// Folds this local matrix into the next link: next = this × next. This link then becomes
@@ -221,6 +221,7 @@ namespace OpenGLCanvasBase
                 ++z;
             }
             m_matrix = newMatrix;
+            m_matrixInverse = new float[newDimensions, newDimensions];
             m_compositeInverseReady = m_compositeReady = m_inverseReady = false;
         }
 

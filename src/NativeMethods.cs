@@ -102,6 +102,7 @@ namespace OpenGLCanvasBase
         [DllImport("user32.dll")] public static extern int IsWindow(WindowHandle* hWnd);
         [DllImport("user32.dll")] public static extern int SetWindowPos(WindowHandle* hWnd, WindowHandle* hWndInsertAfter, int X, int Y, int cx, int cy, uint uFlags);
         [DllImport("user32.dll")] public static extern int ShowWindow(WindowHandle* hWnd, int nCmdShow);
+        [DllImport("user32.dll")] public static extern int DestroyWindow(WindowHandle* hWnd);
 
         [DllImport("gdi32.dll")] public static extern int ChoosePixelFormat(DeviceContextHandle* hdc, PIXELFORMATDESCRIPTOR* ppfd);
         [DllImport("gdi32.dll")] public static extern int SetPixelFormat(DeviceContextHandle* hdc, int format, PIXELFORMATDESCRIPTOR* ppfd);
@@ -123,7 +124,16 @@ namespace OpenGLCanvasBase
         /// </summary>
         public static void DestroyShader(uint vertexShader, uint fragmentShader, uint geometryShader, uint shaderProgram)
         {
-            throw new NotImplementedException();
+            foreach (uint shader in new[] { vertexShader, fragmentShader, geometryShader })
+            {
+                if (shader == 0)
+                    continue;
+                if (shaderProgram != 0)
+                    GLExtensions.glDetachShader(shaderProgram, shader);
+                GLExtensions.glDeleteShader(shader);
+            }
+            if (shaderProgram != 0)
+                GLExtensions.glDeleteProgram(shaderProgram);
         }
 
         /// <summary>

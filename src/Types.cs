@@ -115,10 +115,9 @@ namespace OpenGLCanvasBase
                 b = b.Normalize();
 
             float dotProduct = Dot(a, b);
-            // Rounding can push the dot product slightly outside [-1, 1], where acos is undefined.
-            // Such values return 0.
-            if (dotProduct < -1.0f || dotProduct > 1.0f)
-                return 0.0f;
+            // Rounding can push the dot product slightly outside [-1, 1], where acos is undefined,
+            // so it is clamped into that range.
+            dotProduct = Math.Max(-1.0f, Math.Min(1.0f, dotProduct));
 
             return Module1.acos(dotProduct);
         }
