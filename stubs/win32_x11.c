@@ -7,8 +7,9 @@
  * libGLU, so none is defined here. Only the members the library calls are here, with the
  * signatures its C# side declares.
  *
- * An HWND is an X window id (what NativeWindow.Handle is under Mono). HDC, HGLRC and HFONT point
- * to the structs below. The stand-in has an X connection of its own, separate from Mono's, and
+ * An HWND is an X window id (what NativeWindow.Handle is under Mono); the stand-in draws into a
+ * window of its own that stands for it (see window_of). HDC, HGLRC and HFONT point to the structs
+ * below. The stand-in has an X connection of its own, separate from Mono's, and
  * makes every GLX context on it, so that contexts can share lists. A pixel format is a number n
  * from 1 for the screen's n-th GLX framebuffer config; since X cannot change a window's visual, a
  * window takes only the configs of its own visual.
@@ -76,10 +77,11 @@ struct font {
     XFontStruct *fs;
 };
 
-/* One per window (CS_OWNDC): GetDC hands out the same DC, so the format stays set. */
+/* One per window (CS_OWNDC): GetDC hands out the same DC, so the format stays set. win is the
+   stand-in's own X window that stands for the window hwnd (see window_of). */
 struct dc {
     struct dc *next;
-    Window win;
+    Window hwnd, win;
     VisualID visual;
     int format;
     struct font *font;
@@ -180,41 +182,53 @@ static int window_attributes(Window win, XWindowAttributes *wa)
     return !trapped() && ok;
 }
 
-/* Mono's frame around the window (its X parent), or 0 for a top-level window; its own parent
-   goes to *outer. */
-static Window frame_of(Window win, Window *outer)
+/* The window's DC with the stand-in's own X window, made on first use; NULL for no window. Mono
+   keeps a frame around each window and sizes and restacks both by its own bookkeeping, and it
+   fails on events of a window that is no Control. So the stand-in draws into a window of its
+   own, made in the place of Mono's frame (in the frame's parent, at its position) with the
+   window's visual, and sizes, maps and destroys that one; Mono's stay unmapped. Input goes
+   through it to the parent. The lock is held. */
+static struct dc *window_of(Window hwnd)
 {
-    Window root = 0, parent = 0, *children = NULL;
+    Window root, parent, outer, *children = NULL;
+    XWindowAttributes wa, fa;
     unsigned int n;
+    struct dc *dc;
 
-    if (XQueryTree(dpy, win, &root, &parent, &children, &n) && children)
+    for (dc = dcs; dc && dc->hwnd != hwnd; dc = dc->next)
+        ;
+    if (dc || !display() || !window_attributes(hwnd, &wa))
+        return dc;
+    XQueryTree(dpy, hwnd, &root, &parent, &children, &n);
+    if (children)
         XFree(children);
-    if (parent == root)
-        return 0;
-    if (outer && XQueryTree(dpy, parent, &root, outer, &children, &n) && children)
-        XFree(children);
-    return parent;
+    outer = hwnd;
+    fa.x = fa.y = 0;
+    if (parent != root && XQueryTree(dpy, parent, &root, &outer, &children, &n)) {
+        if (children)
+            XFree(children);
+        window_attributes(parent, &fa);
+    }
+    if (!(dc = calloc(1, sizeof *dc)))
+        return NULL;
+    dc->hwnd = hwnd;
+    dc->win = XCreateWindow(dpy, outer, fa.x, fa.y, wa.width, wa.height, 0, wa.depth, InputOutput,
+                            wa.visual, 0, NULL);
+    dc->visual = XVisualIDFromVisual(wa.visual);
+    dc->next = dcs;
+    dcs = dc;
+    XSync(dpy, False);
+    return dc;
 }
 
 /* ---- user32 ---- */
 
 void *GetDC(void *hwnd)
 {
-    Window win = (Window)(uintptr_t)hwnd;
-    XWindowAttributes wa;
-    struct dc *dc = NULL;
+    struct dc *dc;
 
     pthread_mutex_lock(&lock);
-    if (display() && window_attributes(win, &wa)) {
-        for (dc = dcs; dc && dc->win != win; dc = dc->next)
-            ;
-        if (!dc && (dc = calloc(1, sizeof *dc))) {
-            dc->win = win;
-            dc->visual = XVisualIDFromVisual(wa.visual);
-            dc->next = dcs;
-            dcs = dc;
-        }
-    }
+    dc = window_of((Window)(uintptr_t)hwnd);
     pthread_mutex_unlock(&lock);
     return dc;
 }
@@ -222,60 +236,53 @@ void *GetDC(void *hwnd)
 int IsWindow(void *hwnd)
 {
     XWindowAttributes wa;
+    struct dc *dc;
     int ok;
 
     pthread_mutex_lock(&lock);
-    ok = display() && window_attributes((Window)(uintptr_t)hwnd, &wa);
+    ok = (dc = window_of((Window)(uintptr_t)hwnd)) && window_attributes(dc->win, &wa);
     pthread_mutex_unlock(&lock);
     return ok;
 }
 
-/* Sizes the window; position and z-order are left alone. Mono's frame is not touched: Mono
-   fails on a configure event of a frame whose window is no Control (see ShowWindow). */
+/* Sizes the window; position and z-order are left alone. */
 int SetWindowPos(void *hwnd, void *hwndInsertAfter, int x, int y, int cx, int cy,
                  unsigned int flags)
 {
+    struct dc *dc;
     int ok = 0;
 
-    cx = cx < 1 ? 1 : cx;
-    cy = cy < 1 ? 1 : cy;
     pthread_mutex_lock(&lock);
-    if (display()) {
+    if ((dc = window_of((Window)(uintptr_t)hwnd))) {
         trap();
-        XResizeWindow(dpy, (Window)(uintptr_t)hwnd, cx, cy);
+        XResizeWindow(dpy, dc->win, cx < 1 ? 1 : cx, cy < 1 ? 1 : cy);
         ok = !trapped();
     }
     pthread_mutex_unlock(&lock);
     return ok;
 }
 
-/* Maps (or for SW_HIDE unmaps) the window; returns whether it was visible before. A child
-   window is first moved out of Mono's frame into the frame's place, so that it shows, and so
-   that it can be sized without sizing the frame. */
+/* Maps (or for SW_HIDE unmaps) the window; returns whether it was visible before. */
 int ShowWindow(void *hwnd, int nCmdShow)
 {
-    Window win = (Window)(uintptr_t)hwnd, frame, outer = 0;
-    XWindowAttributes wa, fa;
+    XWindowAttributes wa;
+    struct dc *dc;
     int was = 0;
 
     pthread_mutex_lock(&lock);
-    if (display() && window_attributes(win, &wa)) {
+    if ((dc = window_of((Window)(uintptr_t)hwnd)) && window_attributes(dc->win, &wa)) {
         was = wa.map_state != IsUnmapped;
-        trap();
         if (nCmdShow == SW_HIDE)
-            XUnmapWindow(dpy, win);
-        else {
-            if ((frame = frame_of(win, &outer)) && outer && window_attributes(frame, &fa))
-                XReparentWindow(dpy, win, outer, fa.x, fa.y);
-            XMapWindow(dpy, win);
-        }
-        trapped();
+            XUnmapWindow(dpy, dc->win);
+        else
+            XMapWindow(dpy, dc->win);
+        XSync(dpy, False);
     }
     pthread_mutex_unlock(&lock);
     return was;
 }
 
-/* Destroys the window and its DC. */
+/* Destroys the window and its DC; Mono's own windows go with their parent. */
 int DestroyWindow(void *hwnd)
 {
     Window win = (Window)(uintptr_t)hwnd;
@@ -283,16 +290,14 @@ int DestroyWindow(void *hwnd)
     int ok = 0;
 
     pthread_mutex_lock(&lock);
-    if (display()) {
+    for (p = &dcs; *p && (*p)->hwnd != win; p = &(*p)->next)
+        ;
+    if ((dc = *p)) {
         trap();
-        XDestroyWindow(dpy, win);
+        XDestroyWindow(dpy, dc->win);
         ok = !trapped();
-        for (p = &dcs; *p && (*p)->win != win; p = &(*p)->next)
-            ;
-        if ((dc = *p)) {
-            *p = dc->next;
-            free(dc);
-        }
+        *p = dc->next;
+        free(dc);
     }
     pthread_mutex_unlock(&lock);
     return ok;
