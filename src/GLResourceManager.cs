@@ -175,13 +175,17 @@ namespace OpenGLCanvasBase
                                                    [MarshalAs(UnmanagedType.U1)] bool claimOwnership,
                                                    [MarshalAs(UnmanagedType.U1)] bool doNotUseImmutableStorage)
         {
-            // A new texture with claimOwnership false is stored, and the manager then holds its
-            // only reference. With true, only the caller holds it.
+            // A new texture with claimOwnership false is stored, and the caller gets a copy of the
+            // stored reference, so the texture lives until the caller disposes that copy. With
+            // true, only the caller holds it.
             if (textureRef == null)
             {
                 textureRef = new CountedRef<ManagedTexture>(new ManagedTexture(label, doNotUseImmutableStorage));
                 if (!claimOwnership)
+                {
                     m_textureStorage.Add(textureRef);
+                    textureRef = textureRef.Copy();
+                }
             }
             else if (claimOwnership)
                 textureRef = textureRef.Copy();

@@ -51,6 +51,19 @@ namespace OpenGLCanvasBase
                 Unbind();
         }
 
+        /// <summary>
+        /// Writes numElements elements from data into the storage, from element firstElement on.
+        /// </summary>
+        protected unsafe void Update(int firstElement, void* data, int numElements)
+        {
+            bool wasBound = Bound;
+            if (!wasBound)
+                Bind();
+            GLExtensions.glBufferSubData(Target, new IntPtr(firstElement * ElementSize), new IntPtr(numElements * ElementSize), data);
+            if (!wasBound)
+                Unbind();
+        }
+
         protected void Bind()
         {
             GLExtensions.glBindBuffer(Target, m_bufferObject);

@@ -18,6 +18,15 @@ namespace OpenGLCanvasBase
         {
         }
 
+        /// <summary>
+        /// Writes the indices into the buffer from index firstIndex on.
+        /// </summary>
+        public unsafe void Update(int firstIndex, uint[] indices)
+        {
+            fixed (uint* data = indices)
+                Update(firstIndex, data, indices.Length);
+        }
+
         protected override uint BoundArrayBuffer
         {
             get { return m_boundElementArrayBuffer; }

@@ -46,6 +46,15 @@ namespace OpenGLCanvasBase
             m_vertexAttribIndex = 0;
         }
 
+        /// <summary>
+        /// Writes the values into the buffer from float firstFloat on.
+        /// </summary>
+        public unsafe void Update(int firstFloat, float[] values)
+        {
+            fixed (float* data = values)
+                Update(firstFloat, data, values.Length);
+        }
+
         protected override uint BoundArrayBuffer
         {
             get { return m_boundArrayBuffer; }

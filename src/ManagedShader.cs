@@ -35,6 +35,24 @@ namespace OpenGLCanvasBase
 
 		////////////////////////////////////////////////////////////////////////////
 
+		/// <summary>
+		/// Makes this program current until Deactivate; uniforms are then set without switching
+		/// programs.
+		/// </summary>
+		public void Activate()
+		{
+			GLExtensions.glUseProgram(m_shaderProgram);
+			m_active = true;
+		}
+
+		public void Deactivate()
+		{
+			GLExtensions.glUseProgram(0);
+			m_active = false;
+		}
+
+		////////////////////////////////////////////////////////////////////////////
+
 		public void DeleteShader()
 		{
 			// All four handles go to the native side in one call; they are zeroed afterwards so a

@@ -78,12 +78,10 @@ namespace OpenGLCanvasBase
         {
             sbyte* labelPtr;
             // Labels are passed only when debug output is supported; otherwise null is returned.
+            // The caller frees the copy with Marshal.FreeHGlobal once GL has read it.
             if (m_useObjectLabels)
             {
-                using(StringToConstChar label = new StringToConstChar(m_label))
-                {
-                    labelPtr = (sbyte*)(char*)label;
-                }
+                labelPtr = (sbyte*)Marshal.StringToHGlobalAnsi(m_label).ToPointer();
             }
             else
             {
