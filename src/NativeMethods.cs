@@ -117,7 +117,6 @@ namespace OpenGLCanvasBase
         [DllImport("opengl32.dll")] public static extern void glReadBuffer(uint mode);
         [DllImport("opengl32.dll")] public static extern void glPixelStorei(uint pname, int param);
         [DllImport("opengl32.dll")] public static extern void glReadPixels(int x, int y, int width, int height, uint format, uint type, void* pixels);
-        [DllImport("opengl32.dll")] public static extern void glBindTexture(uint target, uint texture);
 
         /// <summary>
         /// Detaches and deletes the non-zero shaders and deletes the program.
@@ -167,7 +166,6 @@ namespace OpenGLCanvasBase
     internal static unsafe class Module1
     {
         [DllImport("opengl32.dll")] public static extern void glEnable(uint cap);
-        [DllImport("opengl32.dll")] public static extern void glDisable(uint cap);
         [DllImport("opengl32.dll")] public static extern void glDepthFunc(uint func);
         [DllImport("opengl32.dll")] public static extern void glBlendFunc(uint sfactor, uint dfactor);
         [DllImport("opengl32.dll")] public static extern void glLineStipple(int factor, ushort pattern);

@@ -89,7 +89,6 @@ namespace OpenGLCanvasBase.Tests
         [DllImport(Lib)] public static extern void glBindBuffer(uint target, uint name);
         [DllImport(Lib)] public static extern void glGetIntegerv(uint pname, int* data);
         [DllImport(Lib)] public static extern void glGetUniformfv(uint program, int location, float* parameters);
-        [DllImport(Lib)] public static extern void glGetUniformiv(uint program, int location, int* parameters);
         [DllImport(Lib)] public static extern int glGetUniformLocation(uint program, string name);
         [DllImport(Lib)] public static extern void glBindTexture(uint target, uint texture);
         [DllImport(Lib)] public static extern void glGetTexImage(uint target, int level, uint format, uint type, void* pixels);
