@@ -10,9 +10,9 @@
  * An HWND is an X window id (what NativeWindow.Handle is under Mono); the stand-in draws into a
  * window of its own that stands for it (see window_of). HDC, HGLRC and HFONT point to the structs
  * below. The stand-in has an X connection of its own, separate from Mono's, and
- * makes every GLX context on it, so that contexts can share lists. A pixel format is a number n
- * from 1 for the screen's n-th GLX framebuffer config; since X cannot change a window's visual, a
- * window takes only the configs of its own visual.
+ * makes every GLX context on it, each sharing the lists of the live ones (see wglShareLists). A
+ * pixel format is a number n from 1 for the screen's n-th GLX framebuffer config; since X cannot
+ * change a window's visual, a window takes only the configs of its own visual.
  */
 #include <pthread.h>
 #include <stdint.h>
@@ -78,25 +78,24 @@ struct font {
 };
 
 /* One per window (CS_OWNDC): GetDC hands out the same DC, so the format stays set. win is the
-   stand-in's own X window that stands for the window hwnd (see window_of). */
+   stand-in's own X window that stands for the window hwnd, made in parent (see window_of). */
 struct dc {
     struct dc *next;
-    Window hwnd, win;
+    Window hwnd, win, parent;
     VisualID visual;
     int format;
     struct font *font;
 };
 
-/* attribs is the list the context was made with by wglCreateContextAttribsARB (NULL for
-   wglCreateContext), kept to rebuild it in wglShareLists. bound: current on some thread. */
+/* bound: current on some thread. next: the list of live contexts. */
 struct ctx {
+    struct ctx *next;
     GLXContext glx;
-    GLXFBConfig config;
-    int *attribs;
     int bound;
 };
 
-/* The lock guards the connection's setup, the DC list, the bound flags and error traps. */
+/* The lock guards the connection's setup, the DC and context lists, the bound flags and error
+   traps. */
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static Display *dpy;
 static XErrorHandler old_handler;
@@ -105,6 +104,7 @@ static GLXFBConfig *configs;
 static struct cfg *cfgs;
 static int nconfigs;
 static struct dc *dcs;
+static struct ctx *ctxs;
 static XFontStruct *fixed_font;
 static __thread struct ctx *current;
 
@@ -212,6 +212,7 @@ static struct dc *window_of(Window hwnd)
     if (!(dc = calloc(1, sizeof *dc)))
         return NULL;
     dc->hwnd = hwnd;
+    dc->parent = outer;
     dc->win = XCreateWindow(dpy, outer, fa.x, fa.y, wa.width, wa.height, 0, wa.depth, InputOutput,
                             wa.visual, 0, NULL);
     dc->visual = XVisualIDFromVisual(wa.visual);
@@ -245,17 +246,29 @@ int IsWindow(void *hwnd)
     return ok;
 }
 
-/* Sizes the window; position and z-order are left alone. */
+/* Sizes the window; position and z-order are left alone. A new size repaints, as the redraw
+   class styles do on Windows: Mono ignores exposures of the window itself, so the paint is an
+   Expose of its parent, the canvas. */
 int SetWindowPos(void *hwnd, void *hwndInsertAfter, int x, int y, int cx, int cy,
                  unsigned int flags)
 {
+    XEvent ev = { .xexpose = { .type = Expose } };
+    XWindowAttributes wa;
     struct dc *dc;
     int ok = 0;
 
+    cx = cx < 1 ? 1 : cx;
+    cy = cy < 1 ? 1 : cy;
     pthread_mutex_lock(&lock);
-    if ((dc = window_of((Window)(uintptr_t)hwnd))) {
+    if ((dc = window_of((Window)(uintptr_t)hwnd)) && window_attributes(dc->win, &wa)) {
         trap();
-        XResizeWindow(dpy, dc->win, cx < 1 ? 1 : cx, cy < 1 ? 1 : cy);
+        XResizeWindow(dpy, dc->win, cx, cy);
+        if (cx != wa.width || cy != wa.height) {
+            ev.xexpose.window = dc->parent;
+            ev.xexpose.width = cx;
+            ev.xexpose.height = cy;
+            XSendEvent(dpy, dc->parent, False, ExposureMask, &ev);
+        }
         ok = !trapped();
     }
     pthread_mutex_unlock(&lock);
@@ -520,25 +533,21 @@ static GLXContext new_glx(GLXFBConfig config, GLXContext share, const int *attri
     return glx;
 }
 
-static struct ctx *new_ctx(const struct dc *dc, const struct ctx *share, const int *attribs)
+/* A context sharing the lists of the live ones (see wglShareLists). */
+static struct ctx *new_ctx(const struct dc *dc, const int *attribs)
 {
     struct ctx *c;
-    int n = 0;
 
     if (!dc || !dc->format || !(c = calloc(1, sizeof *c)))
         return NULL;
-    c->config = configs[dc->format - 1];
-    if (attribs) {
-        while (attribs[n])
-            n += 2;
-        c->attribs = malloc((n + 1) * sizeof *attribs);
-        memcpy(c->attribs, attribs, (n + 1) * sizeof *attribs);
-    }
     pthread_mutex_lock(&lock);
-    c->glx = new_glx(c->config, share ? share->glx : NULL, c->attribs);
+    c->glx = new_glx(configs[dc->format - 1], ctxs ? ctxs->glx : NULL, attribs);
+    if (c->glx) {
+        c->next = ctxs;
+        ctxs = c;
+    }
     pthread_mutex_unlock(&lock);
     if (!c->glx) {
-        free(c->attribs);
         free(c);
         return NULL;
     }
@@ -547,7 +556,7 @@ static struct ctx *new_ctx(const struct dc *dc, const struct ctx *share, const i
 
 void *wglCreateContext(void *hdc)
 {
-    return new_ctx(hdc, NULL, NULL);
+    return new_ctx(hdc, NULL);
 }
 
 /* A context may be made current on one thread at a time, as on Windows. */
@@ -579,7 +588,7 @@ int wglMakeCurrent(void *hdc, void *hglrc)
 /* A context current on another thread is not deleted. */
 int wglDeleteContext(void *hglrc)
 {
-    struct ctx *c = hglrc;
+    struct ctx *c = hglrc, **p;
     int ok;
 
     if (!c)
@@ -587,13 +596,15 @@ int wglDeleteContext(void *hglrc)
     if (c == current)
         wglMakeCurrent(NULL, NULL);
     pthread_mutex_lock(&lock);
-    if ((ok = !c->bound))
+    if ((ok = !c->bound)) {
         glXDestroyContext(dpy, c->glx);
-    pthread_mutex_unlock(&lock);
-    if (ok) {
-        free(c->attribs);
-        free(c);
+        for (p = &ctxs; *p != c; p = &(*p)->next)
+            ;
+        *p = c->next;
     }
+    pthread_mutex_unlock(&lock);
+    if (ok)
+        free(c);
     return ok;
 }
 
@@ -602,22 +613,11 @@ void *wglGetCurrentContext(void)
     return current;
 }
 
-/* GLX shares lists only at creation: hglrc2, which has no objects yet, gets a new GLX context
-   sharing hglrc1's, with its config and attributes; the HGLRC itself stays the same. */
+/* GLX shares lists only at creation, so every context is made sharing the lists of those that
+   live: two contexts share already, and hglrc2 keeps its state, as on Windows. */
 int wglShareLists(void *hglrc1, void *hglrc2)
 {
-    struct ctx *src = hglrc1, *dst = hglrc2;
-    GLXContext glx = NULL;
-
-    if (!src || !dst)
-        return 0;
-    pthread_mutex_lock(&lock);
-    if (!dst->bound && (glx = new_glx(dst->config, src->glx, dst->attribs))) {
-        glXDestroyContext(dpy, dst->glx);
-        dst->glx = glx;
-    }
-    pthread_mutex_unlock(&lock);
-    return glx != NULL;
+    return hglrc1 && hglrc2;
 }
 
 /* The metrics of character c in the font, NULL when it has no such character. */
@@ -716,12 +716,13 @@ int wglChoosePixelFormatARB(void *hdc, const int *iAttribs, const float *fAttrib
 }
 
 /* The WGL_CONTEXT_* attributes used (major and minor version, flags, profile mask) have the
-   same names and values in GLX_ARB_create_context, so the list is passed on as it is. */
+   same names and values in GLX_ARB_create_context, so the list is passed on as it is. The new
+   context shares shareContext's lists, as every context does (see wglShareLists). */
 void *wglCreateContextAttribsARB(void *hdc, void *shareContext, const int *attribs)
 {
     static const int none[] = { 0 };
 
-    return new_ctx(hdc, shareContext, attribs ? attribs : none);
+    return new_ctx(hdc, attribs ? attribs : none);
 }
 
 /* The WGL extension functions above, else GLX's lookup (Mesa's answers any name). */

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -70,6 +71,38 @@ namespace OpenGLCanvasBase.Tests
             }
         }
 
+        [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string name);
+        [DllImport("libX11.so.6")] static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent, out IntPtr children, out uint count);
+        [DllImport("libX11.so.6")] static extern int XFree(IntPtr data);
+        [DllImport("libX11.so.6")] static extern int XResizeWindow(IntPtr display, IntPtr window, uint width, uint height);
+        [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
+
+        [Fact]
+        public void FormResizedFromOutsideRendersAFrameAtTheNewSize()
+        {
+            using (var canvas = new TestCanvas { Dock = DockStyle.Fill, BackgroundColor = Color.Olive })
+            {
+                Application.DoEvents();
+                int frames = 0;
+                canvas.SceneOverlay = () => frames++;
+                // As a window manager does: from another X connection, closed (and so flushed) at
+                // once, on the form's top-level window, the X parent of its client window.
+                IntPtr display = XOpenDisplay(null), root, form, children;
+                XQueryTree(display, canvas.Parent.Handle, out root, out form, out children, out uint count);
+                XFree(children);
+                XResizeWindow(display, form, 150, 90);
+                XCloseDisplay(display);
+                for (var wait = Stopwatch.StartNew(); wait.ElapsedMilliseconds < 300; )
+                    Application.DoEvents();
+                Assert.NotEqual(0, frames);
+                using (Bitmap frame = canvas.GetDisplayedImage(false))
+                {
+                    Assert.Equal(new Size(150, 90), frame.Size);
+                    AssertFilled(frame, Color.Olive);
+                }
+            }
+        }
+
         [Fact]
         public void RunBlockingRunsOnTheContextThreadAndPassesExceptionsOn()
         {
@@ -128,6 +161,8 @@ namespace OpenGLCanvasBase.Tests
             Trace.Listeners.Add(listener);
             try
             {
+                // Made while another canvas lives, so that its context shares that one's lists.
+                using (new TestCanvas())
                 using (var canvas = new TestCanvas(createDebugContext: true))
                     canvas.Run(() => GL.glEnable(0xFFFF));
                 Assert.Contains(listener.Lines, l => l.StartsWith("[Source = API, Type = Error, "));
