@@ -80,8 +80,7 @@ namespace OpenGLCanvasBase
 
         protected virtual void Destroy()
         {
-            // The null checks cover a constructor that failed inside Init, where the finalizer
-            // still reaches Destroy.
+            // The null checks cover buffers that Init never created.
             m_vbo?.Dispose();
             m_ebo?.Dispose();
         }
@@ -108,9 +107,10 @@ namespace OpenGLCanvasBase
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose(bool isDisposing)
         {
-            // Runs from both Dispose() and the finalizer. Either way, Destroy goes through the
-            // rendering context rather than running on the calling thread.
-            DestroyOnRenderingThread();
+            // Only Dispose() destroys the buffers, through the rendering context rather than on the
+            // calling thread. The finalizer must not wait on a context that may be busy or stopped.
+            if (isDisposing)
+                DestroyOnRenderingThread();
         }
     }
 }

@@ -30,10 +30,8 @@ namespace OpenGLCanvasBase
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose(bool isDisposing)
         {
-            // Release runs only on the finalizer path. Dispose() suppresses finalization and does
-            // not reach it.
-            if (isDisposing == false)
-                Release();
+            // Dispose() and the finalizer both release the native functor.
+            Release();
         }
 
         public void Dispose()
@@ -63,8 +61,7 @@ namespace OpenGLCanvasBase
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose(bool isDisposing)
         {
-            if (isDisposing == false)
-                Release();
+            Release();
         }
 
         public void Dispose()
@@ -94,8 +91,7 @@ namespace OpenGLCanvasBase
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose(bool isDisposing)
         {
-            if (isDisposing == false)
-                Release();
+            Release();
         }
 
         public void Dispose()
@@ -125,8 +121,7 @@ namespace OpenGLCanvasBase
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose(bool isDisposing)
         {
-            if (isDisposing == false)
-                Release();
+            Release();
         }
 
         public void Dispose()
@@ -156,8 +151,7 @@ namespace OpenGLCanvasBase
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose(bool isDisposing)
         {
-            if (isDisposing == false)
-                Release();
+            Release();
         }
 
         public void Dispose()
@@ -169,7 +163,7 @@ namespace OpenGLCanvasBase
 
     /// <summary>
     /// Like the callback handles: wraps a native functor, invokes it through Callback, and frees it
-    /// only from the finalizer path.
+    /// on Dispose or finalization.
     /// </summary>
     internal unsafe class NativeHandleReleaser: IDisposable
     {
@@ -190,6 +184,7 @@ namespace OpenGLCanvasBase
                 // Freeing first would leave the destroy call reading freed memory.
                 Module1.DestroyNativeCallback((NativeCallbackBase*)m_funcCopy);
                 Module1.delete(m_funcCopy);
+                m_func = null;
             }
         }
 
@@ -204,8 +199,7 @@ namespace OpenGLCanvasBase
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose(bool isDisposing)
         {
-            if (isDisposing == false)
-                Release();
+            Release();
         }
 
         public void Dispose()

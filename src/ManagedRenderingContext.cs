@@ -37,10 +37,10 @@ namespace OpenGLCanvasBase
         private bool m_disposed;
         private bool m_exitRequested;
         /// <summary>
-        /// Static, so it is shared by all contexts. The static lock keeps only one pending action
-        /// across every instance at a time.
+        /// The action pending on this context, so Busy reports this context alone. The static lock
+        /// keeps only one pending action across every instance at a time.
         /// </summary>
-        private static Action m_action;
+        private Action m_action;
         private static readonly object m_actionLock = new object();
         /// <summary>
         /// What the last action threw, handed back to the caller of RunBlocking.

@@ -16,6 +16,7 @@ namespace OpenGLCanvasBase
 		private unsafe void NativeCleanUp()
 		{
 			NativeMethods.Delete((void*)m_func);
+			m_func = null;
 		}
 
 		////////////////////////////////////////////////////////////////////////////
@@ -45,10 +46,8 @@ namespace OpenGLCanvasBase
 		[HandleProcessCorruptedStateExceptions]
 		protected virtual void Dispose(bool disposing)
 		{
-			// Native memory is freed only on the finalizer path; an explicit Dispose suppresses
-			// finalization, so the stub is then never deleted.
-			if (!disposing)
-				NativeCleanUp();
+			// Native memory is freed on an explicit Dispose and on the finalizer path alike.
+			NativeCleanUp();
 		}
 
 		public void Dispose()
@@ -90,10 +89,8 @@ namespace OpenGLCanvasBase
 		[HandleProcessCorruptedStateExceptions]
 		protected virtual void Dispose(bool disposing)
 		{
-			// As with NativeCallbackHandle, cleanup runs only when finalizing and not from
-			// Dispose().
-			if (!disposing)
-				NativeCleanUp();
+			// As with NativeCallbackHandle, cleanup runs from Dispose() and when finalizing.
+			NativeCleanUp();
 		}
 
 		public void Dispose()

@@ -45,7 +45,7 @@ namespace OpenGLCanvasBase
 
     internal unsafe partial class NativeActionHandle
     {
-        private void NativeCleanUp() { NativeMethods.Delete(m_func); }
+        private void NativeCleanUp() { NativeMethods.Delete(m_func); m_func = null; }
     }
 
     internal unsafe partial class BufferCallbackHandle

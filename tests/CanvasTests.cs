@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -117,8 +118,23 @@ namespace OpenGLCanvasBase.Tests
                 Assert.Equal("in action", e.Message);
                 canvas.Run(() => threadId = -1);
                 Assert.Equal(-1, threadId);
+
+                // A service left to the finalizer does not hold finalization up while an action runs.
+                WeakReference service = DropService(canvas);
+                bool finalized = false;
+                canvas.Run(() =>
+                {
+                    var collector = new Thread(() => { GC.Collect(); GC.WaitForPendingFinalizers(); });
+                    collector.Start();
+                    finalized = collector.Join(5000);
+                });
+                Assert.True(finalized);
+                Assert.False(service.IsAlive);
             }
         }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static WeakReference DropService(TestCanvas canvas) { return new WeakReference(new TestService(canvas.Window.HDC, canvas.GLRC)); }
 
         [Fact]
         public unsafe void SecondContextSharesListsAndLastDisposeIsAnnounced()
