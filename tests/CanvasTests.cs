@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -133,8 +132,15 @@ namespace OpenGLCanvasBase.Tests
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        static WeakReference DropService(TestCanvas canvas) { return new WeakReference(new TestService(canvas.Window.HDC, canvas.GLRC)); }
+        static WeakReference DropService(TestCanvas canvas)
+        {
+            // Made on a thread that then ends, so no stack keeps the service.
+            WeakReference service = null;
+            var maker = new Thread(() => service = new WeakReference(new TestService(canvas.Window.HDC, canvas.GLRC)));
+            maker.Start();
+            maker.Join();
+            return service;
+        }
 
         [Fact]
         public unsafe void SecondContextSharesListsAndLastDisposeIsAnnounced()
