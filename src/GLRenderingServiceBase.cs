@@ -61,18 +61,18 @@ namespace OpenGLCanvasBase
 
         protected virtual void Init()
         {
-            Module1.glEnable(GL_DEPTH_TEST);
+            NativeMethods.glEnable(GL_DEPTH_TEST);
             // With LEQUAL, a fragment at equal depth also passes, so a later draw at the same
             // depth is not rejected.
-            Module1.glDepthFunc(GL_LEQUAL);
-            Module1.glEnable(GL_BLEND);
+            NativeMethods.glDepthFunc(GL_LEQUAL);
+            NativeMethods.glEnable(GL_BLEND);
             // Result = src * alpha + dst * (1 - alpha). For example, alpha 0.25 keeps 75% of what
             // was already drawn.
-            Module1.glBlendFunc(GL_SRC_ALPHA, GL_ONE_MINUS_SRC_ALPHA);
-            Module1.glEnable(GL_POINT_SMOOTH);
-            Module1.glLineStipple(3, 0xAAAA);
-            Module1.glHint(GL_GENERATE_MIPMAP_HINT, GL_FASTEST);
-            Module1.glTexEnvi(GL_TEXTURE_ENV, GL_TEXTURE_ENV_MODE, 7681);
+            NativeMethods.glBlendFunc(GL_SRC_ALPHA, GL_ONE_MINUS_SRC_ALPHA);
+            NativeMethods.glEnable(GL_POINT_SMOOTH);
+            NativeMethods.glLineStipple(3, 0xAAAA);
+            NativeMethods.glHint(GL_GENERATE_MIPMAP_HINT, GL_FASTEST);
+            NativeMethods.glTexEnvi(GL_TEXTURE_ENV, GL_TEXTURE_ENV_MODE, 7681);
             // The buffers stay null until Init has run through this point.
             m_vbo = new ManagedGenericArrayBuffer(false);
             m_ebo = new ManagedElementArrayBuffer(false);

@@ -16,7 +16,7 @@ namespace OpenGLCanvasBase
         }
 
         public void Callback()
-        { Module1.InvokeBufferCallback(m_func); }
+        { NativeMethods.InvokeBufferCallback(m_func); }
 
         /// <summary>
         /// The returned delegate holds this instance, so the handle cannot be finalized while the
@@ -51,7 +51,7 @@ namespace OpenGLCanvasBase
         }
 
         public void Callback()
-        { Module1.InvokeElementCallback(m_func); }
+        { NativeMethods.InvokeElementCallback(m_func); }
 
         public static implicit operator Action(ElementCallbackHandle instance)
         {
@@ -81,7 +81,7 @@ namespace OpenGLCanvasBase
         }
 
         public void Callback()
-        { Module1.InvokeStateCallback(m_func); }
+        { NativeMethods.InvokeStateCallback(m_func); }
 
         public static implicit operator Action(StateCallbackHandle instance)
         {
@@ -111,7 +111,7 @@ namespace OpenGLCanvasBase
         }
 
         public void Callback()
-        { Module1.InvokePointerCallback(m_func); }
+        { NativeMethods.InvokePointerCallback(m_func); }
 
         public static implicit operator Action(PointerCallbackHandle instance)
         {
@@ -141,7 +141,7 @@ namespace OpenGLCanvasBase
         }
 
         public void Callback()
-        { Module1.InvokeSyncCallback(m_func); }
+        { NativeMethods.InvokeSyncCallback(m_func); }
 
         public static implicit operator Action(SyncCallbackHandle instance)
         {
@@ -182,14 +182,14 @@ namespace OpenGLCanvasBase
             {
                 // The callback is torn down through its base type before its memory is freed.
                 // Freeing first would leave the destroy call reading freed memory.
-                Module1.DestroyNativeCallback((NativeCallbackBase*)m_funcCopy);
-                Module1.delete(m_funcCopy);
+                NativeMethods.DestroyNativeCallback((NativeCallbackBase*)m_funcCopy);
+                NativeMethods.Delete(m_funcCopy);
                 m_func = null;
             }
         }
 
         public void Callback()
-        { Module1.InvokeReleaser(m_func); }
+        { NativeMethods.InvokeReleaser(m_func); }
 
         public static implicit operator Action(NativeHandleReleaser instance)
         {

@@ -61,7 +61,7 @@ namespace OpenGLCanvasBase
 
                 // Indices are 32-bit unsigned, and start is turned into a byte offset into the
                 // bound buffer, e.g. start 6 gives offset 24.
-                Module1.glDrawElements(mode, count, GL_UNSIGNED_INT, (void*)(ElementSize * start));
+                NativeMethods.glDrawElements(mode, count, GL_UNSIGNED_INT, (void*)(ElementSize * start));
 
                 if (s == false)
                     Unbind();

@@ -44,18 +44,18 @@ namespace OpenGLCanvasBase
             Bind();
             if (m_floatsPerVertex != 0)
             {
-                Module1.glVertexPointer(m_floatsPerVertex, GL_FLOAT, 0, (void*)(ElementSize * m_vertexArrayStart));
-                Module1.glEnableClientState(GL_VERTEX_ARRAY);
+                NativeMethods.glVertexPointer(m_floatsPerVertex, GL_FLOAT, 0, (void*)(ElementSize * m_vertexArrayStart));
+                NativeMethods.glEnableClientState(GL_VERTEX_ARRAY);
             }
             if (m_floatsPerColor != 0)
             {
-                Module1.glColorPointer(m_floatsPerColor, GL_FLOAT, 0, (void*)(ElementSize * m_colorArrayStart));
-                Module1.glEnableClientState(GL_COLOR_ARRAY);
+                NativeMethods.glColorPointer(m_floatsPerColor, GL_FLOAT, 0, (void*)(ElementSize * m_colorArrayStart));
+                NativeMethods.glEnableClientState(GL_COLOR_ARRAY);
             }
             if (m_floatsPerTextureCoord != 0)
             {
-                Module1.glTexCoordPointer(m_floatsPerTextureCoord, GL_FLOAT, 0, (void*)(ElementSize * m_textureCoordArrayStart));
-                Module1.glEnableClientState(GL_TEXTURE_COORD_ARRAY);
+                NativeMethods.glTexCoordPointer(m_floatsPerTextureCoord, GL_FLOAT, 0, (void*)(ElementSize * m_textureCoordArrayStart));
+                NativeMethods.glEnableClientState(GL_TEXTURE_COORD_ARRAY);
             }
             if (m_floatsPerVertexAttrib != 0)
             {
@@ -71,11 +71,11 @@ namespace OpenGLCanvasBase
         public void Deactivate()
         {
             if (m_floatsPerVertex != 0)
-                Module1.glDisableClientState(GL_VERTEX_ARRAY);
+                NativeMethods.glDisableClientState(GL_VERTEX_ARRAY);
             if (m_floatsPerColor != 0)
-                Module1.glDisableClientState(GL_COLOR_ARRAY);
+                NativeMethods.glDisableClientState(GL_COLOR_ARRAY);
             if (m_floatsPerTextureCoord != 0)
-                Module1.glDisableClientState(GL_TEXTURE_COORD_ARRAY);
+                NativeMethods.glDisableClientState(GL_TEXTURE_COORD_ARRAY);
             if (m_floatsPerVertexAttrib != 0)
                 GLExtensions.glDisableVertexAttribArray(m_vertexAttribIndex);
             Unbind();

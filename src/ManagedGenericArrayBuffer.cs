@@ -91,7 +91,7 @@ namespace OpenGLCanvasBase
                 if (s == false)
                     Activate();
 
-                Module1.glDrawArrays(mode, start, count);
+                NativeMethods.glDrawArrays(mode, start, count);
 
                 if (s == false)
                     Deactivate();

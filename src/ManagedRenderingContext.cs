@@ -167,7 +167,7 @@ namespace OpenGLCanvasBase
             OpenGL.wglMakeCurrent(m_hdc, m_hglrc);
             if (m_isDebugContext && GLExtensions.IsDebugOutputSupported())
             {
-                Module1.glEnable(GL_DEBUG_OUTPUT_SYNCHRONOUS);
+                NativeMethods.glEnable(GL_DEBUG_OUTPUT_SYNCHRONOUS);
                 GLExtensions.glDebugMessageCallback(Marshal.GetFunctionPointerForDelegate((Delegate)m_hDebugOutputDelegate.Target), null);
             }
 

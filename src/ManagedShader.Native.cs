@@ -131,7 +131,7 @@ namespace OpenGLCanvasBase
 		private unsafe void SetUniformSampler(uint target, sbyte* uniformName, uint texture, int textureUnit)
 		{
 			GLExtensions.glActiveTexture(GL_TEXTURE0 + (uint)textureUnit);
-			Module1.glBindTexture(target, texture);
+			NativeMethods.glBindTexture(target, texture);
 			GLExtensions.glUniform1i(BeginUniform(uniformName), textureUnit);
 			EndUniform();
 		}

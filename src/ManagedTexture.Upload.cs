@@ -33,11 +33,11 @@ namespace OpenGLCanvasBase
             if (changed && needsNewName)
             {
                 UInt32 name = m_identifier;
-                Module1.glDeleteTextures(1, &name);
-                Module1.glGenTextures(1, &name);
+                NativeMethods.glDeleteTextures(1, &name);
+                NativeMethods.glGenTextures(1, &name);
                 m_identifier = name;
             }
-            Module1.glBindTexture(target, m_identifier);
+            NativeMethods.glBindTexture(target, m_identifier);
             if (changed)
             {
                 if (m_useImmutableStorage && type == TextureType.Texture1D)
@@ -45,15 +45,15 @@ namespace OpenGLCanvasBase
                 else if (m_useImmutableStorage)
                     GLExtensions.glTexStorage2D(target, numMipmaps + 1, internalFormat, width, height);
                 else if (type == TextureType.Texture1D)
-                    Module1.glTexImage1D(target, 0, (int)internalFormat, width, 0, format, pixelType, null);
+                    NativeMethods.glTexImage1D(target, 0, (int)internalFormat, width, 0, format, pixelType, null);
                 else
-                    Module1.glTexImage2D(target, 0, (int)internalFormat, width, height, 0, format, pixelType, null);
+                    NativeMethods.glTexImage2D(target, 0, (int)internalFormat, width, height, 0, format, pixelType, null);
 
                 int magFilter = useInterpolation ? GL_LINEAR : GL_NEAREST;
                 int minFilter = numMipmaps == 0 ? magFilter : (useInterpolation ? GL_LINEAR_MIPMAP_LINEAR : GL_NEAREST_MIPMAP_NEAREST);
-                Module1.glTexParameteri(target, GL_TEXTURE_MIN_FILTER, minFilter);
-                Module1.glTexParameteri(target, GL_TEXTURE_MAG_FILTER, magFilter);
-                Module1.glTexParameteri(target, GL_TEXTURE_MAX_LEVEL, numMipmaps);
+                NativeMethods.glTexParameteri(target, GL_TEXTURE_MIN_FILTER, minFilter);
+                NativeMethods.glTexParameteri(target, GL_TEXTURE_MAG_FILTER, magFilter);
+                NativeMethods.glTexParameteri(target, GL_TEXTURE_MAX_LEVEL, numMipmaps);
                 if (m_useObjectLabels)
                 {
                     sbyte* label = GetObjectLabel();
@@ -62,15 +62,15 @@ namespace OpenGLCanvasBase
                 }
             }
 
-            Module1.glPixelStorei(GL_UNPACK_ALIGNMENT, 1);
+            NativeMethods.glPixelStorei(GL_UNPACK_ALIGNMENT, 1);
             if (type == TextureType.Texture1D)
-                Module1.glTexSubImage1D(target, 0, 0, width, format, pixelType, pixels);
+                NativeMethods.glTexSubImage1D(target, 0, 0, width, format, pixelType, pixels);
             else
-                Module1.glTexSubImage2D(target, 0, 0, 0, width, height, format, pixelType, pixels);
+                NativeMethods.glTexSubImage2D(target, 0, 0, 0, width, height, format, pixelType, pixels);
             // Without generation the levels beyond the base one stay undefined.
             if (numMipmaps > 0 && m_useGeneratedMipmaps)
                 GLExtensions.glGenerateMipmap(target);
-            Module1.glBindTexture(target, 0);
+            NativeMethods.glBindTexture(target, 0);
         }
 
         private unsafe void DestroyUnmanaged()
@@ -79,7 +79,7 @@ namespace OpenGLCanvasBase
             if (identifier == 0)
                 return;
             m_identifier = 0;
-            ManagedRenderingContext.RunOnAnyContext(() => { UInt32 name = identifier; Module1.glDeleteTextures(1, &name); });
+            ManagedRenderingContext.RunOnAnyContext(() => { UInt32 name = identifier; NativeMethods.glDeleteTextures(1, &name); });
         }
     }
 }

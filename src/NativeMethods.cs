@@ -50,27 +50,27 @@ namespace OpenGLCanvasBase
 
     internal unsafe partial class BufferCallbackHandle
     {
-        void Release() { Module1.Release((NativeCallbackBase*)m_func); m_func = null; }
+        void Release() { NativeMethods.Release((NativeCallbackBase*)m_func); m_func = null; }
     }
 
     internal unsafe partial class ElementCallbackHandle
     {
-        void Release() { Module1.Release((NativeCallbackBase*)m_func); m_func = null; }
+        void Release() { NativeMethods.Release((NativeCallbackBase*)m_func); m_func = null; }
     }
 
     internal unsafe partial class StateCallbackHandle
     {
-        void Release() { Module1.Release((NativeCallbackBase*)m_func); m_func = null; }
+        void Release() { NativeMethods.Release((NativeCallbackBase*)m_func); m_func = null; }
     }
 
     internal unsafe partial class PointerCallbackHandle
     {
-        void Release() { Module1.Release((NativeCallbackBase*)m_func); m_func = null; }
+        void Release() { NativeMethods.Release((NativeCallbackBase*)m_func); m_func = null; }
     }
 
     internal unsafe partial class SyncCallbackHandle
     {
-        void Release() { Module1.Release((NativeCallbackBase*)m_func); m_func = null; }
+        void Release() { NativeMethods.Release((NativeCallbackBase*)m_func); m_func = null; }
     }
 
     //---- Declarations -----------------------------------------------
@@ -78,7 +78,8 @@ namespace OpenGLCanvasBase
     internal delegate void NativeFunction();
 
     /// <summary>
-    /// Win32 and GL declarations of the canvas, its native window and the shader.
+    /// Win32 and GL declarations of the canvas, its native window, the rendering service, the
+    /// buffers, the textures and the shader, and the native callback helpers.
     /// </summary>
     internal static unsafe class NativeMethods
     {
@@ -117,6 +118,26 @@ namespace OpenGLCanvasBase
         [DllImport("opengl32.dll")] public static extern void glReadBuffer(uint mode);
         [DllImport("opengl32.dll")] public static extern void glPixelStorei(uint pname, int param);
         [DllImport("opengl32.dll")] public static extern void glReadPixels(int x, int y, int width, int height, uint format, uint type, void* pixels);
+        [DllImport("opengl32.dll")] public static extern void glDepthFunc(uint func);
+        [DllImport("opengl32.dll")] public static extern void glBlendFunc(uint sfactor, uint dfactor);
+        [DllImport("opengl32.dll")] public static extern void glLineStipple(int factor, ushort pattern);
+        [DllImport("opengl32.dll")] public static extern void glHint(uint target, uint mode);
+        [DllImport("opengl32.dll")] public static extern void glTexEnvi(uint target, uint pname, int param);
+        [DllImport("opengl32.dll")] public static extern void glDrawArrays(uint mode, int first, int count);
+        [DllImport("opengl32.dll")] public static extern void glDrawElements(uint mode, int count, uint type, void* indices);
+        [DllImport("opengl32.dll")] public static extern void glEnableClientState(uint array);
+        [DllImport("opengl32.dll")] public static extern void glDisableClientState(uint array);
+        [DllImport("opengl32.dll")] public static extern void glVertexPointer(int size, uint type, int stride, void* pointer);
+        [DllImport("opengl32.dll")] public static extern void glColorPointer(int size, uint type, int stride, void* pointer);
+        [DllImport("opengl32.dll")] public static extern void glTexCoordPointer(int size, uint type, int stride, void* pointer);
+        [DllImport("opengl32.dll")] public static extern void glGenTextures(int n, uint* textures);
+        [DllImport("opengl32.dll")] public static extern void glDeleteTextures(int n, uint* textures);
+        [DllImport("opengl32.dll")] public static extern void glBindTexture(uint target, uint texture);
+        [DllImport("opengl32.dll")] public static extern void glTexParameteri(uint target, uint pname, int param);
+        [DllImport("opengl32.dll")] public static extern void glTexImage1D(uint target, int level, int internalformat, int width, int border, uint format, uint type, void* pixels);
+        [DllImport("opengl32.dll")] public static extern void glTexImage2D(uint target, int level, int internalformat, int width, int height, int border, uint format, uint type, void* pixels);
+        [DllImport("opengl32.dll")] public static extern void glTexSubImage1D(uint target, int level, int xoffset, int width, uint format, uint type, void* pixels);
+        [DllImport("opengl32.dll")] public static extern void glTexSubImage2D(uint target, int level, int xoffset, int yoffset, int width, int height, uint format, uint type, void* pixels);
 
         /// <summary>
         /// Detaches and deletes the non-zero shaders and deletes the program.
@@ -158,54 +179,12 @@ namespace OpenGLCanvasBase
             if (stub != null)
                 Marshal.FreeHGlobal((IntPtr)stub);
         }
-    }
-
-    /// <summary>
-    /// GL declarations of the rendering service, the buffers and the textures, and small helpers.
-    /// </summary>
-    internal static unsafe class Module1
-    {
-        [DllImport("opengl32.dll")] public static extern void glEnable(uint cap);
-        [DllImport("opengl32.dll")] public static extern void glDepthFunc(uint func);
-        [DllImport("opengl32.dll")] public static extern void glBlendFunc(uint sfactor, uint dfactor);
-        [DllImport("opengl32.dll")] public static extern void glLineStipple(int factor, ushort pattern);
-        [DllImport("opengl32.dll")] public static extern void glHint(uint target, uint mode);
-        [DllImport("opengl32.dll")] public static extern void glTexEnvi(uint target, uint pname, int param);
-        [DllImport("opengl32.dll")] public static extern void glDrawArrays(uint mode, int first, int count);
-        [DllImport("opengl32.dll")] public static extern void glDrawElements(uint mode, int count, uint type, void* indices);
-        [DllImport("opengl32.dll")] public static extern void glEnableClientState(uint array);
-        [DllImport("opengl32.dll")] public static extern void glDisableClientState(uint array);
-        [DllImport("opengl32.dll")] public static extern void glVertexPointer(int size, uint type, int stride, void* pointer);
-        [DllImport("opengl32.dll")] public static extern void glColorPointer(int size, uint type, int stride, void* pointer);
-        [DllImport("opengl32.dll")] public static extern void glTexCoordPointer(int size, uint type, int stride, void* pointer);
-        [DllImport("opengl32.dll")] public static extern void glGenTextures(int n, uint* textures);
-        [DllImport("opengl32.dll")] public static extern void glDeleteTextures(int n, uint* textures);
-        [DllImport("opengl32.dll")] public static extern void glBindTexture(uint target, uint texture);
-        [DllImport("opengl32.dll")] public static extern void glTexParameteri(uint target, uint pname, int param);
-        [DllImport("opengl32.dll")] public static extern void glPixelStorei(uint pname, int param);
-        [DllImport("opengl32.dll")] public static extern void glTexImage1D(uint target, int level, int internalformat, int width, int border, uint format, uint type, void* pixels);
-        [DllImport("opengl32.dll")] public static extern void glTexImage2D(uint target, int level, int internalformat, int width, int height, int border, uint format, uint type, void* pixels);
-        [DllImport("opengl32.dll")] public static extern void glTexSubImage1D(uint target, int level, int xoffset, int width, uint format, uint type, void* pixels);
-        [DllImport("opengl32.dll")] public static extern void glTexSubImage2D(uint target, int level, int xoffset, int yoffset, int width, int height, uint format, uint type, void* pixels);
-
-        public static float acos(float x)
-        {
-            return (float)Math.Acos(x);
-        }
-
-        /// <summary>
-        /// Components up to this size count as zero when vectors are compared.
-        /// </summary>
-        public static float DotProductDeviationThreshold()
-        {
-            return 1.0e-6f;
-        }
 
         //---- Native callbacks -------------------
         static void Invoke(NativeCallbackBase* callback)
         {
             if (callback != null)
-                NativeMethods.InvokeCallback((long)callback->Function);
+                InvokeCallback((long)callback->Function);
         }
 
         public static void InvokeBufferCallback(BufferCallbackFunctor* f) { Invoke((NativeCallbackBase*)f); }
@@ -223,11 +202,6 @@ namespace OpenGLCanvasBase
             callback->Function = IntPtr.Zero;
         }
 
-        public static void delete(void* p)
-        {
-            NativeMethods.Delete(p);
-        }
-
         /// <summary>
         /// Tears a callback down, then frees it.
         /// </summary>
@@ -236,7 +210,7 @@ namespace OpenGLCanvasBase
             if (callback != null)
             {
                 DestroyNativeCallback(callback);
-                delete(callback);
+                Delete(callback);
             }
         }
     }

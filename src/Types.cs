@@ -104,14 +104,22 @@ namespace OpenGLCanvasBase
             return (float)((double)a.Y * (double)b.Y + (double)a.X * (double)b.X + (double)a.Z * (double)b.Z);
         }
 
+        /// <summary>
+        /// Components up to this size count as zero when vectors are compared.
+        /// </summary>
+        private static float DotProductDeviationThreshold()
+        {
+            return 1.0e-6f;
+        }
+
         public static float ComputeAngleBetweenVectors(PointF3D a, PointF3D b)
         {
             // A vector is normalized only if some component exceeds the threshold, so a near-zero
             // vector is never divided by a near-zero length.
-            if (Math.Abs(a.X) > Module1.DotProductDeviationThreshold() || Math.Abs(a.Y) > Module1.DotProductDeviationThreshold() || Math.Abs(a.Z) > Module1.DotProductDeviationThreshold())
+            if (Math.Abs(a.X) > DotProductDeviationThreshold() || Math.Abs(a.Y) > DotProductDeviationThreshold() || Math.Abs(a.Z) > DotProductDeviationThreshold())
                 a = a.Normalize();
 
-            if (Math.Abs(b.X) > Module1.DotProductDeviationThreshold() || Math.Abs(b.Y) > Module1.DotProductDeviationThreshold() || Math.Abs(b.Z) > Module1.DotProductDeviationThreshold())
+            if (Math.Abs(b.X) > DotProductDeviationThreshold() || Math.Abs(b.Y) > DotProductDeviationThreshold() || Math.Abs(b.Z) > DotProductDeviationThreshold())
                 b = b.Normalize();
 
             float dotProduct = Dot(a, b);
@@ -119,7 +127,7 @@ namespace OpenGLCanvasBase
             // so it is clamped into that range.
             dotProduct = Math.Max(-1.0f, Math.Min(1.0f, dotProduct));
 
-            return Module1.acos(dotProduct);
+            return (float)Math.Acos(dotProduct);
         }
 
         public float Length

@@ -113,7 +113,7 @@ namespace OpenGLCanvasBase.Tests
                 {
                     shader.RecompileShader(Vs, fs);
                     uint p = shader.Shader, texture;
-                    Module1.glGenTextures(1, &texture);
+                    NativeMethods.glGenTextures(1, &texture);
                     float* matrix = stackalloc float[16];
                     for (int k = 0; k < 16; k++)
                         matrix[k] = k;
