@@ -21,18 +21,18 @@ namespace OpenGLCanvasBase
         private readonly unsafe OpenGL.HGLRC__* m_hglrc;
         private readonly bool m_isDebugContext;
         /// <summary>
-        /// A is released for every request handed to the RC thread: an action, the exit request or
+        /// Released for every request handed to the RC thread: an action, the exit request or
         /// a share context.
         /// </summary>
-        private readonly SemaphoreSlim m_semaphoreA;
+        private readonly SemaphoreSlim m_requestSemaphore;
         /// <summary>
-        /// A caller that dispatched an action waits on B.
+        /// A caller that dispatched an action waits on this.
         /// </summary>
-        private readonly SemaphoreSlim m_semaphoreB;
+        private readonly SemaphoreSlim m_actionDoneSemaphore;
         /// <summary>
-        /// A caller that handed over a share context waits on C.
+        /// A caller that handed over a share context waits on this.
         /// </summary>
-        private readonly SemaphoreSlim m_semaphoreC;
+        private readonly SemaphoreSlim m_shareDoneSemaphore;
         private readonly Thread m_renderingContextThread;
         private bool m_disposed;
         private bool m_exitRequested;
@@ -74,13 +74,13 @@ namespace OpenGLCanvasBase
             }
             else // dispatch via invoke
             {
-                // The lock is held until the RC thread signals B, so m_action cannot be
-                // overwritten before it has run.
+                // The lock is held until the RC thread signals that the action is done, so
+                // m_action cannot be overwritten before it has run.
                 lock (m_actionLock)
                 {
                     m_action = action;
-                    m_semaphoreA.Release();
-                    m_semaphoreB.Wait();
+                    m_requestSemaphore.Release();
+                    m_actionDoneSemaphore.Wait();
                     ExceptionDispatchInfo exception = m_actionException;
                     m_actionException = null;
                     exception?.Throw();
@@ -149,9 +149,9 @@ namespace OpenGLCanvasBase
             if (m_hglrc == null)
                 OpenGLCanvasException.Throw("Failed to create the rendering context!");
 
-            m_semaphoreA = new SemaphoreSlim(0);
-            m_semaphoreB = new SemaphoreSlim(0);
-            m_semaphoreC = new SemaphoreSlim(0);
+            m_requestSemaphore = new SemaphoreSlim(0);
+            m_actionDoneSemaphore = new SemaphoreSlim(0);
+            m_shareDoneSemaphore = new SemaphoreSlim(0);
             m_renderingContextThread = new Thread(RenderingContextThread);
             m_renderingContextThread.Name = "Rendering context " + Interlocked.Increment(ref m_idCounter);
             m_renderingContextThread.IsBackground = true;
@@ -173,7 +173,7 @@ namespace OpenGLCanvasBase
 
             while (true)
             {
-                m_semaphoreA.Wait();
+                m_requestSemaphore.Wait();
                 if (m_exitRequested)
                     break;
                 if (m_shareContext != null)
@@ -182,7 +182,7 @@ namespace OpenGLCanvasBase
                     OpenGL.wglShareLists(m_shareContext, m_hglrc);
                     OpenGL.wglMakeCurrent(m_hdc, m_hglrc);
                     m_shareContext = null;
-                    m_semaphoreC.Release();
+                    m_shareDoneSemaphore.Release();
                     continue;
                 }
                 try
@@ -194,7 +194,7 @@ namespace OpenGLCanvasBase
                     m_actionException = ExceptionDispatchInfo.Capture(e);
                 }
                 m_action = null;
-                m_semaphoreB.Release();
+                m_actionDoneSemaphore.Release();
             }
 
             OpenGL.wglMakeCurrent(null, null);
@@ -222,10 +222,10 @@ namespace OpenGLCanvasBase
             }
 
             m_activeRCStorage.Remove(this);
-            // The exit flag is set before A is released, so the RC thread sees an exit rather than
-            // an action.
+            // The exit flag is set before the request is released, so the RC thread sees an exit
+            // rather than an action.
             m_exitRequested = true;
-            m_semaphoreA.Release();
+            m_requestSemaphore.Release();
             m_renderingContextThread.Join();
             // Set only after the join, so a later Dispose returns early.
             m_disposed = true;
@@ -235,12 +235,12 @@ namespace OpenGLCanvasBase
 
         private unsafe void ShareListSpace(OpenGL.HGLRC__* shareContext)
         {
-            // Stored before A is released so the RC thread can read it. The caller then blocks on
-            // C until the RC thread signals back.
+            // Stored before the request is released so the RC thread can read it. The caller then blocks
+            // until the RC thread signals back.
             m_shareContext = shareContext;
-            m_semaphoreA.Release();
+            m_requestSemaphore.Release();
 
-            m_semaphoreC.Wait();
+            m_shareDoneSemaphore.Wait();
         }
 
         //---- D e l e g a t e s ---------
