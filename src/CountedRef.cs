@@ -104,9 +104,9 @@ namespace OpenGLCanvasBase
         }
 
         //---- I m p l e m e n t a t i o n  o f  I D i s p o s a b l e -------
-        protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool Disposing)
+        protected virtual void Dispose(bool disposing)
         {
-            if (!Disposing) // finalizer
+            if (!disposing) // finalizer
             {
                 DisposeInternal();
                 return;

@@ -84,8 +84,8 @@ namespace OpenGLCanvasBase
         }
 
         public CountedRef<ManagedTexture> CreateOrUpdateTexture(CountedRef<ManagedTexture> textureRef, String label, float[,] floatArray, int numMipmaps,
-                                                                [MarshalAs(UnmanagedType.U1)] bool claimOwnership,
-                                                                [MarshalAs(UnmanagedType.U1)] bool doNotUseImmutableStorage)
+                                                                bool claimOwnership,
+                                                                bool doNotUseImmutableStorage)
         {
             // Returns null without creating anything when float textures are unsupported, so
             // callers must check.
@@ -99,8 +99,8 @@ namespace OpenGLCanvasBase
         }
 
         public CountedRef<ManagedTexture> CreateOrUpdateTexture(CountedRef<ManagedTexture> textureRef, String label, bool[,] boolArray, int numMipmaps,
-                                                                [MarshalAs(UnmanagedType.U1)] bool claimOwnership,
-                                                                [MarshalAs(UnmanagedType.U1)] bool doNotUseImmutableStorage)
+                                                                bool claimOwnership,
+                                                                bool doNotUseImmutableStorage)
         {
             ReleaseUnusedTextures();
             textureRef = CreateTextureIfNeeded(textureRef, label, claimOwnership, doNotUseImmutableStorage);
@@ -109,10 +109,10 @@ namespace OpenGLCanvasBase
         }
 
         public CountedRef<ManagedTexture> CreateOrUpdateTexture(CountedRef<ManagedTexture> textureRef, String label, byte[] data, int numMipmaps,
-                                                                int width, int height, [MarshalAs(UnmanagedType.U1)] bool isRgb,
-                                                                [MarshalAs(UnmanagedType.U1)] bool hasAlpha, [MarshalAs(UnmanagedType.U1)] bool useInterpolation,
-                                                                [MarshalAs(UnmanagedType.U1)] bool claimOwnership,
-                                                                [MarshalAs(UnmanagedType.U1)] bool doNotUseImmutableStorage)
+                                                                int width, int height, bool isRgb,
+                                                                bool hasAlpha, bool useInterpolation,
+                                                                bool claimOwnership,
+                                                                bool doNotUseImmutableStorage)
         {
             ReleaseUnusedTextures();
             textureRef = CreateTextureIfNeeded(textureRef, label, claimOwnership, doNotUseImmutableStorage);
@@ -121,10 +121,10 @@ namespace OpenGLCanvasBase
         }
 
         public CountedRef<ManagedTexture> CreateOrUpdateTexture(CountedRef<ManagedTexture> textureRef, String label, Bitmap bmp, int numMipmaps,
-                                                                [MarshalAs(UnmanagedType.U1)] bool useInterpolation,
-                                                                [MarshalAs(UnmanagedType.U1)] bool only1D,
-                                                                [MarshalAs(UnmanagedType.U1)] bool claimOwnership,
-                                                                [MarshalAs(UnmanagedType.U1)] bool doNotUseImmutableStorage)
+                                                                bool useInterpolation,
+                                                                bool only1D,
+                                                                bool claimOwnership,
+                                                                bool doNotUseImmutableStorage)
         {
             ReleaseUnusedTextures();
             textureRef = CreateTextureIfNeeded(textureRef, label, claimOwnership, doNotUseImmutableStorage);
@@ -133,10 +133,10 @@ namespace OpenGLCanvasBase
         }
 
         public CountedRef<ManagedTexture> CreateOrUpdateTexture(CountedRef<ManagedTexture> textureRef, String label, byte[] data,
-                                                                int width, [MarshalAs(UnmanagedType.U1)] bool isRgb,
-                                                                [MarshalAs(UnmanagedType.U1)] bool hasAlpha, [MarshalAs(UnmanagedType.U1)] bool useInterpolation,
-                                                                [MarshalAs(UnmanagedType.U1)] bool claimOwnership,
-                                                                [MarshalAs(UnmanagedType.U1)] bool doNotUseImmutableStorage)
+                                                                int width, bool isRgb,
+                                                                bool hasAlpha, bool useInterpolation,
+                                                                bool claimOwnership,
+                                                                bool doNotUseImmutableStorage)
         {
             ReleaseUnusedTextures();
             textureRef = CreateTextureIfNeeded(textureRef, label, claimOwnership, doNotUseImmutableStorage);
@@ -172,8 +172,8 @@ namespace OpenGLCanvasBase
 
         //-------------------------------------------------------------------------------------
         private CountedRef<ManagedTexture> CreateTextureIfNeeded(CountedRef<ManagedTexture> textureRef, String label,
-                                                   [MarshalAs(UnmanagedType.U1)] bool claimOwnership,
-                                                   [MarshalAs(UnmanagedType.U1)] bool doNotUseImmutableStorage)
+                                                   bool claimOwnership,
+                                                   bool doNotUseImmutableStorage)
         {
             // A new texture with claimOwnership false is stored, and the caller gets a copy of the
             // stored reference, so the texture lives until the caller disposes that copy. With
@@ -233,7 +233,7 @@ namespace OpenGLCanvasBase
 
         //---- I m p l e m e n t a t i o n  o f  I D i s p o s a b l e -------
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool Disposing)
+        protected virtual void Dispose(bool disposing)
         {
         }
 

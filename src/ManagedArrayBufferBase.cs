@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 using OpenGL;
 
@@ -123,9 +122,9 @@ namespace OpenGLCanvasBase
 
         //---- I m p l e m e n t a t i o n  o f  I D i s p o s a b l e -------
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool Disposing)
+        protected virtual void Dispose(bool disposing)
         {
-            if (!Disposing) // finalizer
+            if (!disposing) // finalizer
             {
                 DestroyUnmanaged();
                 return;

@@ -303,9 +303,9 @@ namespace OpenGLCanvasBase
 
         //---- I m p l e m e n t a t i o n  o f  I D i s p o s a b l e -------
         [HandleProcessCorruptedStateExceptions()]
-        protected void Dispose([MarshalAs(UnmanagedType.U1)] bool Disposing)
+        private void Dispose(bool disposing)
         {
-            if (!Disposing) // finalizer
+            if (!disposing) // finalizer
             {
                 DestroyUnmanaged();
                 return;

@@ -214,7 +214,7 @@ namespace OpenGLCanvasBase
         /// objects can run after the context has gone.
         /// </summary>
         [HandleProcessCorruptedStateExceptions] /* Native exception code */
-		protected void Dispose(bool disposing)
+		private void Dispose(bool disposing)
 		{
 			// Both branches end in native release; the managed path only adds the call through
 			// DisposeManaged.

@@ -22,7 +22,7 @@ namespace OpenGLCanvasBase
         /// count or interpolation changed. Runs on a rendering-context thread.
         /// </summary>
         internal unsafe void Upload(TextureType type, int numMipmaps, int width, int height,
-                                    [MarshalAs(UnmanagedType.U1)] bool useInterpolation,
+                                    bool useInterpolation,
                                     UInt32 internalFormat, UInt32 format, UInt32 pixelType, void* pixels)
         {
             UInt32 target = (UInt32)type;

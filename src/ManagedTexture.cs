@@ -39,7 +39,7 @@ namespace OpenGLCanvasBase
 
 
         //---- K o n s t r u k t o r e n ----------------------
-        internal ManagedTexture(String label, [MarshalAs(UnmanagedType.U1)] bool doNotUseImmutableStorage)
+        internal ManagedTexture(String label, bool doNotUseImmutableStorage)
         {
             // Feature flags are read once, from extension support. doNotUseImmutableStorage can
             // turn immutable storage off but never forces it on.
@@ -53,9 +53,8 @@ namespace OpenGLCanvasBase
         //---- P r i v a t e   S t u f f ------
 
         // returns true if parameters has changed
-        [return: MarshalAs(UnmanagedType.U1)]
         private bool UpdateParameters(TextureType type, int mipmapCount, int width, int height,
-                                     [MarshalAs(UnmanagedType.U1)] bool interpolationEnabled)
+                                     bool interpolationEnabled)
         {
             // do only something on change
             if (this.m_type == type && m_mipmapCount == mipmapCount && m_width == width && m_height == height
@@ -92,9 +91,9 @@ namespace OpenGLCanvasBase
 
         //---- D e s t r u k t o r ----------------------------
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
-        protected void Dispose([MarshalAs(UnmanagedType.U1)] bool Disposing)
+        private void Dispose(bool disposing)
         {
-            if (!Disposing) // finalizer
+            if (!disposing) // finalizer
             {
                 DestroyUnmanaged();
                 return;

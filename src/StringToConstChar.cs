@@ -50,9 +50,9 @@ namespace OpenGLCanvasBase
         }
 
         //---- D e s t r u k t o r ----------------------------
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool Disposing)
+        protected virtual void Dispose(bool disposing)
         {
-            if (!Disposing) // finalizer
+            if (!disposing) // finalizer
                 return;
 
             DestroyUnmanaged();
