@@ -19,18 +19,18 @@ namespace OpenGLCanvasBase
         public static PointF3D operator + (PointF3D thisPt, PointF3D thatPt)
         {
             PointF3D ret;
-            ret.X = (float)(thisPt.X + thatPt.X);
-            ret.Y = (float)(thisPt.Y + thatPt.Y);
-            ret.Z = (float)(thisPt.Z + thatPt.Z);
+            ret.X = thisPt.X + thatPt.X;
+            ret.Y = thisPt.Y + thatPt.Y;
+            ret.Z = thisPt.Z + thatPt.Z;
             return ret;
         }
 
         public static PointF3D operator - (PointF3D thisPt, PointF3D thatPt)
         {
             PointF3D ret;
-            ret.X = (float)(thisPt.X - thatPt.X);
-            ret.Y = (float)(thisPt.Y - thatPt.Y);
-            ret.Z = (float)(thisPt.Z - thatPt.Z);
+            ret.X = thisPt.X - thatPt.X;
+            ret.Y = thisPt.Y - thatPt.Y;
+            ret.Z = thisPt.Z - thatPt.Z;
             return ret;
         }
 
@@ -40,17 +40,10 @@ namespace OpenGLCanvasBase
         /// </summary>
         public static PointF3D operator * (PointF3D thisPt, PointF3D thatPt)
         {
-            float x2 = thatPt.Z;
-            float y1 = thisPt.Y;
-            float z1 = thisPt.Z;
-            float y2 = thatPt.Y;
-
             PointF3D ret;
-            ret.X = (float)((double)y1 * x2 - (double)y2 * z1);
-            float x1 = thatPt.X;
-            float x3 = thisPt.X;
-            ret.Y = (float)((double)x1 * z1 - (double)x3 * x2);
-            ret.Z = (float)((double)x3 * y2 - (double)x1 * y1);
+            ret.X = (float)((double)thisPt.Y * thatPt.Z - (double)thatPt.Y * thisPt.Z);
+            ret.Y = (float)((double)thatPt.X * thisPt.Z - (double)thisPt.X * thatPt.Z);
+            ret.Z = (float)((double)thisPt.X * thatPt.Y - (double)thatPt.X * thisPt.Y);
             return ret;
         }
 
@@ -59,20 +52,19 @@ namespace OpenGLCanvasBase
         /// </summary>
         public static PointF3D operator * (PointF3D thisPt, int factor)
         {
-            float fl = factor;
             PointF3D ret;
-            ret.X = (float)(thisPt.X * fl);
-            ret.Y = (float)(thisPt.Y * fl);
-            ret.Z = (float)(thisPt.Z * fl);
+            ret.X = thisPt.X * factor;
+            ret.Y = thisPt.Y * factor;
+            ret.Z = thisPt.Z * factor;
             return ret;
         }
 
         public static PointF3D operator * (PointF3D thisPt, float factor)
         {
             PointF3D ret;
-            ret.X = (float)(thisPt.X * factor);
-            ret.Y = (float)(thisPt.Y * factor);
-            ret.Z = (float)(thisPt.Z * factor);
+            ret.X = thisPt.X * factor;
+            ret.Y = thisPt.Y * factor;
+            ret.Z = thisPt.Z * factor;
             return ret;
         }
 
@@ -81,27 +73,26 @@ namespace OpenGLCanvasBase
         /// </summary>
         public static PointF3D operator / (PointF3D thisPt, int factor)
         {
-            float fl = factor;
             PointF3D ret;
-            ret.X = (float)(thisPt.X / fl);
-            ret.Y = (float)(thisPt.Y / fl);
-            ret.Z = (float)(thisPt.Z / fl);
+            ret.X = thisPt.X / factor;
+            ret.Y = thisPt.Y / factor;
+            ret.Z = thisPt.Z / factor;
             return ret;
         }
 
         public static PointF3D operator / (PointF3D thisPt, float factor)
         {
             PointF3D ret;
-            ret.X = (float)(thisPt.X / factor);
-            ret.Y = (float)(thisPt.Y / factor);
-            ret.Z = (float)(thisPt.Z / factor);
+            ret.X = thisPt.X / factor;
+            ret.Y = thisPt.Y / factor;
+            ret.Z = thisPt.Z / factor;
             return ret;
         }
 
         public static float Dot(PointF3D a, PointF3D b)
         {
             // Summed in double to limit float rounding before the final cast.
-            return (float)((double)a.Y * (double)b.Y + (double)a.X * (double)b.X + (double)a.Z * (double)b.Z);
+            return (float)((double)a.Y * b.Y + (double)a.X * b.X + (double)a.Z * b.Z);
         }
 
         /// <summary>
@@ -150,9 +141,9 @@ namespace OpenGLCanvasBase
         {
             float length = Length;
             PointF3D ret;
-            ret.X = (float)(X / length);
-            ret.Y = (float)(Y / length);
-            ret.Z = (float)(Z / length);
+            ret.X = X / length;
+            ret.Y = Y / length;
+            ret.Z = Z / length;
             return ret;
         }
     }
@@ -214,14 +205,11 @@ namespace OpenGLCanvasBase
             ret.Y = Math.Min(Y, otherRec.Y);
             ret.Z = Math.Min(Z, otherRec.Z);
 
-            float l = ret.X;
-            ret.SizeX = Math.Max((float)((double)SizeX + X - l), (float)((double)otherRec.SizeX + otherRec.X - l));
+            ret.SizeX = Math.Max((float)((double)SizeX + X - ret.X), (float)((double)otherRec.SizeX + otherRec.X - ret.X));
 
-            float t = ret.Y;
-            ret.SizeY = Math.Max((float)((double)SizeY + Y - t), (float)((double)otherRec.SizeY + otherRec.Y - t));
+            ret.SizeY = Math.Max((float)((double)SizeY + Y - ret.Y), (float)((double)otherRec.SizeY + otherRec.Y - ret.Y));
 
-            float n = ret.Z;
-            ret.SizeZ = Math.Max((float)((double)SizeZ + Z - n), (float)((double)otherRec.SizeZ + otherRec.Z - n));
+            ret.SizeZ = Math.Max((float)((double)SizeZ + Z - ret.Z), (float)((double)otherRec.SizeZ + otherRec.Z - ret.Z));
 
             return ret;
         }
