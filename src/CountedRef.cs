@@ -63,12 +63,11 @@ namespace OpenGLCanvasBase
                 throw new ArgumentException("other is already disposed");
 
             m_value = other.m_value;
-            RefInt usageCount = other.m_usageCount;
-            m_usageCount = usageCount;
+            m_usageCount = other.m_usageCount;
 
             // A result of 1 means the count had already reached 0, so the value was disposed
             // between the null check above and this increment.
-            if (Interlocked.Increment(ref usageCount.Value) == 1)
+            if (Interlocked.Increment(ref m_usageCount.Value) == 1)
                 throw new InvalidOperationException("other was disposed meanwhile");
         }
 

@@ -84,8 +84,7 @@ namespace OpenGLCanvasBase
 			if(aoi.IsEmpty)
 				return null;
 
-			Bitmap result = m_nativeWindow.GetDisplayedImage(aoi, includeAlphaInRGB);
-			return result;				
+			return m_nativeWindow.GetDisplayedImage(aoi, includeAlphaInRGB);				
 		}
 	
 		//////////////////////////////////////////////////////////////////////

@@ -108,10 +108,8 @@ namespace OpenGLCanvasBase
 					"Already initialized!");
 			}
 
-			IntPtr dc = this.HDeviceContext;
-
 			// Create managed rendering context.
-			this.m_glrc = new ManagedRenderingContext(dc, createDebugContext);
+			this.m_glrc = new ManagedRenderingContext(this.HDeviceContext, createDebugContext);
 
 			m_renderingService = CreateRenderingService();
 		}

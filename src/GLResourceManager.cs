@@ -73,8 +73,7 @@ namespace OpenGLCanvasBase
                     }
                     OpenGL.SelectObject(dc, oldFont);
                     fi.GLFontDLs = displayListBase;
-                    IntPtr fontID = (IntPtr)fnt;
-                    fi.FontID = fontID;
+                    fi.FontID = (IntPtr)fnt;
                     // The GDI font handle is kept in FontInfo, not deleted, so it can be released
                     // later.
                     m_fontStorage.Add(font, fi);
@@ -94,7 +93,7 @@ namespace OpenGLCanvasBase
             // Each update first frees stored textures that no one else references.
             ReleaseUnusedTextures();
             textureRef = CreateTextureIfNeeded(textureRef, label, claimOwnership, doNotUseImmutableStorage);
-            UpdateTexturePrivate(textureRef.Value, (float[,])floatArray, numMipmaps);
+            UpdateTexturePrivate(textureRef.Value, floatArray, numMipmaps);
             return textureRef;
         }
 

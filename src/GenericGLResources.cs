@@ -177,13 +177,13 @@ namespace OpenGLCanvasBase
         void Release()
         {
             // A local copy, so the null check and both native calls use the same pointer.
-            var m_funcCopy = m_func;
-            if (m_funcCopy != null)
+            var func = m_func;
+            if (func != null)
             {
                 // The callback is torn down through its base type before its memory is freed.
                 // Freeing first would leave the destroy call reading freed memory.
-                NativeMethods.DestroyNativeCallback((NativeCallbackBase*)m_funcCopy);
-                NativeMethods.Delete(m_funcCopy);
+                NativeMethods.DestroyNativeCallback((NativeCallbackBase*)func);
+                NativeMethods.Delete(func);
                 m_func = null;
             }
         }

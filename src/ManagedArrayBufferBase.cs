@@ -96,15 +96,15 @@ namespace OpenGLCanvasBase
         }
 
         //-----------------
-        public void Render(GLPrimitiveType GLPrimitiveType, int start, int count)
+        public void Render(GLPrimitiveType primitiveType, int start, int count)
         {
-            Render((UInt32)GLPrimitiveType, start, count);
+            Render((UInt32)primitiveType, start, count);
         }
 
-        public void Render(GLPrimitiveType GLPrimitiveType)
+        public void Render(GLPrimitiveType primitiveType)
         {
             // Drawing the whole buffer uses DefaultCount elements starting at index 0.
-            Render((UInt32)GLPrimitiveType, 0, DefaultCount);
+            Render((UInt32)primitiveType, 0, DefaultCount);
         }
 
         protected abstract void Render(UInt32 mode, int start, int count);

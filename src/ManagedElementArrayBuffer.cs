@@ -55,15 +55,15 @@ namespace OpenGLCanvasBase
                     OpenGLCanvasException.Throw("Client states are not active - activate associated array buffers first!");
 
                 // Binds only if not already bound, and unbinds afterwards only in that case.
-                bool s = Bound;
-                if (s == false)
+                bool wasBound = Bound;
+                if (wasBound == false)
                     Bind();
 
                 // Indices are 32-bit unsigned, and start is turned into a byte offset into the
                 // bound buffer, e.g. start 6 gives offset 24.
                 NativeMethods.glDrawElements(mode, count, GL_UNSIGNED_INT, (void*)(ElementSize * start));
 
-                if (s == false)
+                if (wasBound == false)
                     Unbind();
             }
         }

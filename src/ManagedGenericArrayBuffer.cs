@@ -87,13 +87,13 @@ namespace OpenGLCanvasBase
         {
             if (m_allocatedElements != 0)
             {
-                bool s = Bound && m_clientStatesActive;
-                if (s == false)
+                bool wasActive = Bound && m_clientStatesActive;
+                if (wasActive == false)
                     Activate();
 
                 NativeMethods.glDrawArrays(mode, start, count);
 
-                if (s == false)
+                if (wasActive == false)
                     Deactivate();
             }
         }

@@ -94,10 +94,9 @@ namespace OpenGLCanvasBase
 
         public void LoadIdentity()
         {
-            int s = m_dimensions;
-            for (int z = 0; z < s;)
+            for (int z = 0; z < m_dimensions;)
             {
-                for (int y = 0; y < s;)
+                for (int y = 0; y < m_dimensions;)
                 {
                     // The identity is its own inverse, so both are written together and the
                     // inverse is marked ready.
@@ -149,8 +148,7 @@ namespace OpenGLCanvasBase
             if (m_nextMatrix == null)
                 OpenGLCanvasException.Throw("Cannot merge the last matrix in the decorator stack!");
 
-            int si = m_dimensions;
-            var tempMatrix = new float[si, si];
+            var tempMatrix = new float[m_dimensions, m_dimensions];
             MultiplyMatrices(ref m_matrix[0, 0], ref m_nextMatrix.m_matrix[0, 0], ref tempMatrix[0, 0], m_dimensions);
             // Replaces the next link's array, so refs taken from it earlier go stale.
             m_nextMatrix.m_matrix = tempMatrix;
@@ -210,10 +208,9 @@ namespace OpenGLCanvasBase
             m_nextMatrix?.CullDimension();
             var newDimensions = --m_dimensions;
             var newMatrix = new float[newDimensions, newDimensions];
-            int s = m_dimensions;
-            for (int z = 0; z < s;)
+            for (int z = 0; z < newDimensions;)
             {
-                for (int y = 0; y < s;)
+                for (int y = 0; y < newDimensions;)
                 {
                     newMatrix[z, y] = m_matrix[z, y];
                     ++y;
